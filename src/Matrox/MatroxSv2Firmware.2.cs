@@ -6,8 +6,6 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using Matrox.GPUXPanel;
-using Matrox.StatusCodes;
 using Microsoft.Win32;
 using static Matrox.MatroxSv2FirmwareComponents;
 
@@ -58,7 +56,7 @@ namespace Matrox
                         }
                         else
                         {
-                            mount = MountPartition(devicePath + firmwareComponent.Path, false, attempts: 1, mount: mountFolder);
+                            mount = MountPartition(devicePath + firmwareComponent.Path, false, numberOfAttempts: 1, preferredMountFolder: mountFolder);
                         }
                     }
 

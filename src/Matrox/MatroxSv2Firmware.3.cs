@@ -8,54 +8,6 @@ namespace Matrox
 {
     public partial class MatroxSv2Firmware
     {
-        public static int DefaultHardwareRevision { get; set; }
-
-        public static bool IgnoreLock { get; set; }
-
-        public static bool TakeOverLock { get; set; }
-
-        public static string CommandLine { get; set; }
-
-        public string SourceFolder { get; set; }
-
-        public string Version { get; set; }
-
-        protected static readonly log4net.ILog Log;
-
-        protected bool ResetConfiguration { get; set; }
-
-        private const string ConnmanStaticScript = "/tmp/connman_static.sh";  // Connman script that remounts /etc
-
-        private const string InfoFolder = "/etc/device/"; // Normal Location of the Infomation Files
-
-        private const string PERCENTCOMPLETEFILE = "/firmware/cc";
-
-        private RunCommands commandDelegate;
-        private UpdateDelegate updateDelegate;
-
-        private IDeviceLock deviceLocker;
-
-        private string lockAddress;
-
-        private int totalComponentCount;
-        private volatile int percentage;
-
-        private System.Threading.ReaderWriterLockSlim logLocker;
-        private System.Threading.ReaderWriterLockSlim componentVersionCacheFileLocker;
-
-        private bool filesCopiedLocally;
-        private bool sv2DisplayProgress;
-        private UpdateRegisterState state;
-        private volatile bool updatingSv2Components;
-
-        private MatroxSv2FirmwareComponents.UpdatePackageContents fileContents;
-
-        private UpdateParameters updateParameters;
-
-
-        private System.Threading.ReaderWriterLockSlim mountLocker;
-        private System.Threading.ReaderWriterLockSlim registerAccessLocker;
-
         public bool CanCreateTempFolders()
         {
             List<string> commands = new List<string>();

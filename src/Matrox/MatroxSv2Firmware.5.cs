@@ -64,13 +64,13 @@ namespace Matrox
 					// device, means no version is read, so the report omits it.
 					if (componentListProvided[i].VersionList[0].Length < 3 || string.IsNullOrWhiteSpace(rootMountDevice))
 					{
-						ProgressReport(-1, GetResource("AddingRequiredComponent").Replace("%name%", componentListProvided[i].FriendlyName), ignored: true);
+						ProgressReport(-1, GetResource("AddingRequiredComponent").Replace("%name%", componentListProvided[i].FriendlyName), setRegisterPercent: true);
 					}
 					else
 					{
-						GetComponentVersion(componentListProvided[i], devicePath, rootMountDevice, out var version, isStandard: true);
+						GetComponentVersion(componentListProvided[i], devicePath, rootMountDevice, out var version, checkSize: true);
 						ValidateVersionString(ref version, componentListProvided[i]);
-						ProgressReport(-1, GetResource("AddingRequiredComponentVersion").Replace("%name%", componentListProvided[i].FriendlyName).Replace("%version%", version), ignored: true);
+						ProgressReport(-1, GetResource("AddingRequiredComponentVersion").Replace("%name%", componentListProvided[i].FriendlyName).Replace("%version%", version), setRegisterPercent: true);
 					}
 					componentListBeingAddedInto.Add(componentListProvided[i]);
 					// Marking AddedByParent keeps later passes from moving this component again.
@@ -120,13 +120,13 @@ namespace Matrox
 					// reading the version.
 					if (componentListProvided[j].VersionList[0].Length < 3)
 					{
-						ProgressReport(-1, GetResource("AddingRequiredComponentBefore").Replace("%name%", componentListProvided[j].FriendlyName).Replace("%parent%", firmwareComponent.FriendlyName), ignored: true);
+						ProgressReport(-1, GetResource("AddingRequiredComponentBefore").Replace("%name%", componentListProvided[j].FriendlyName).Replace("%parent%", firmwareComponent.FriendlyName), setRegisterPercent: true);
 					}
 					else
 					{
-						GetComponentVersion(componentListProvided[j], devicePath, rootMountDevice, out var version2, isStandard: true);
+						GetComponentVersion(componentListProvided[j], devicePath, rootMountDevice, out var version2, checkSize: true);
 						ValidateVersionString(ref version2, componentListProvided[j]);
-						ProgressReport(-1, GetResource("AddingRequiredComponentBeforeVersion").Replace("%name%", componentListProvided[j].FriendlyName).Replace("%parent%", firmwareComponent.FriendlyName).Replace("%version%", version2), ignored: true);
+						ProgressReport(-1, GetResource("AddingRequiredComponentBeforeVersion").Replace("%name%", componentListProvided[j].FriendlyName).Replace("%parent%", firmwareComponent.FriendlyName).Replace("%version%", version2), setRegisterPercent: true);
 					}
 					// RequiredBeforeIndex must be between zero and the current list count, or
 					// Insert throws.

@@ -57,6 +57,11 @@ namespace Matrox
             Firmware.Unlock();
         }
 
+        public override int RunCommands(System.Collections.Generic.IEnumerable<string> commands, out System.Collections.Generic.List<string> response)
+        {
+            return CommandDelegate(commands, out response);
+        }
+
         /// <summary>
         /// Writes every command to one bash process, then "exit", and collects stdout lines. Always
         /// returns 0, whatever the commands' exit status.
