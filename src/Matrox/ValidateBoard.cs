@@ -104,7 +104,7 @@ namespace Matrox
 					}
 					else
 						PartitionOpenWrite = false;
-                    GetInfoCommand("umount /tmp/mmcblk0p3/ ; rm - rf /tmp/mmcblk0p3/ ");
+                    GetInfoCommand("umount /tmp/mmcblk0p3/ ; rm -rf /tmp/mmcblk0p3/ ");
                 }
                 
             }

@@ -64,10 +64,10 @@ namespace Utilities.Device
         protected void Initialize()
         {
             // The alternate path is tried only when the reader returns null; an empty dictionary
-            // counts as found.
-            PersistentInfo1 = GetPersistentInfoFromFile(Info1) ?? GetPersistentInfoFromFile(Info1Alt);
-            PersistentInfo2 = GetPersistentInfoFromFile(Info2) ?? GetPersistentInfoFromFile(Info2Alt);
-            PersistentInfo3 = GetPersistentInfoFromFile(Info3);
+            // counts as found, and a record found nowhere is left empty.
+            PersistentInfo1 = GetPersistentInfoFromFile(Info1) ?? GetPersistentInfoFromFile(Info1Alt) ?? new Dictionary<string, string>();
+            PersistentInfo2 = GetPersistentInfoFromFile(Info2) ?? GetPersistentInfoFromFile(Info2Alt) ?? new Dictionary<string, string>();
+            PersistentInfo3 = GetPersistentInfoFromFile(Info3) ?? new Dictionary<string, string>();
         }
 
         /// <summary>

@@ -33,21 +33,20 @@ namespace Utilities.Device
         }
 
         /// <summary>
-        /// Builds records without a firmware link; keys are matched against info1Items
-        /// case-sensitively and kept as given, so lower-case names land in record 3. Duplicate
-        /// names throw from Add.
+        /// Builds records without a firmware link; keys are upper-cased and matched against
+        /// info1Items, so names in any case land in record 1 or 3. Duplicate names throw from Add.
         /// </summary>
         public DevicePersistentInfoUpdater(List<NameValuePair> infoList)
         {
             foreach (NameValuePair pair in infoList)
             {
-                if (info1Items.Contains(pair.Name))
+                if (info1Items.Contains(pair.Name.ToUpperInvariant()))
                 {
-                    PersistentInfo1.Add(pair.Name, pair.Value);
+                    PersistentInfo1.Add(pair.Name.ToUpperInvariant(), pair.Value);
                 }
                 else
                 {
-                    PersistentInfo3.Add(pair.Name, pair.Value);
+                    PersistentInfo3.Add(pair.Name.ToUpperInvariant(), pair.Value);
                 }
             }
         }
@@ -119,9 +118,7 @@ namespace Utilities.Device
 					}
 					if (changed)
 					{
-						// Removes with the name as given, while stored keys are upper-cased, so a
-						// mixed-case name can leave the record entry in place.
-						PersistentInfo3.Remove(componentName);
+						PersistentInfo3.Remove(componentName.ToUpperInvariant());
 						List<string> commands = new List<string>();
 						// The file is deleted and then rebuilt line by line, so an interruption
 						// between commands can leave it partial or missing.
@@ -479,8 +476,8 @@ namespace Utilities.Device
         protected override Dictionary<string, string> GetPersistentInfoFromFile(string filePath)
         {
             Dictionary<string, string> persistentInfo = new Dictionary<string, string>();
-            // Without a firmware link an empty record is returned, never null, so the alternate
-            // path in Initialize is never tried.
+            // Without a firmware link an empty record is returned; a file that is not on the
+            // device gives null, so Initialize tries the alternate path.
             if (firmware != null)
             {
                 List<string> resultList = null;
@@ -502,6 +499,10 @@ namespace Utilities.Device
                             }
                         }
                     }
+                }
+                else
+                {
+                    persistentInfo = null;
                 }
             }
             return persistentInfo;

@@ -1,0 +1,53 @@
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using Matrox;
+using Xunit;
+
+[Collection("Unit")]
+public class LocalDeviceTests
+{
+    [Fact]
+    public void LocalDeviceRunsOnTheUnitCopiesToolsAndLocksAsLocal()
+    {
+        PackageFolder package = new PackageFolder();
+        package.Write("newtool", "#!/bin/sh\necho new tool\n");
+        using (Process tar = Process.Start("tar", "-czf " + package.Path + "Tools.tar.gz -C " + package.Path + " newtool"))
+        {
+            tar.WaitForExit();
+        }
+        using (ZipArchive zip = ZipFile.Open(package.Path + "FirmwareUpdaterbackground.zip", ZipArchiveMode.Create))
+        {
+            zip.CreateEntry("FirmwareUpdaterbackground.png");
+            zip.CreateEntry("readme.txt");
+        }
+        Unit unit = new Unit(package.Path);
+        File.WriteAllText(unit["/rw/firmware/cl"], "APP\n");
+        File.WriteAllText(unit["/rw/lock"], "10.0.0.5\n");
+        MatroxSv2LocalDevice device = unit.Device(package.Path);
+        File.Delete("localhost.log");
+        try
+        {
+            MatroxSv2LocalDevice.ExtraLogging = true;
+            device.CopyTools();
+        }
+        finally
+        {
+            MatroxSv2LocalDevice.ExtraLogging = false;
+        }
+
+        Assert.Equal("new tool", unit.Run("/tmp/tools/newtool").Single());
+        Assert.True(File.Exists(unit["/tmp/tools/FirmwareUpdaterbackground.png"]));
+        Assert.False(File.Exists(unit["/tmp/tools/readme.txt"]));
+        Assert.Contains("Commands:\nmkdir -p /tmp/tools", File.ReadAllText("localhost.log"));
+        File.Delete("localhost.log");
+
+        Assert.True(device.Lock());
+        Assert.Equal("local\n", File.ReadAllText(unit["/rw/lock"]));
+        Assert.True(File.Exists(unit["/rw/firmware/cl"]));
+        Assert.EndsWith(MatroxCommon.GetResourceString("ErrorLocalUpdaterOverwritingLockFile"), unit.Messages.Single());
+        device.Unlock();
+        Assert.False(File.Exists(unit["/rw/lock"]));
+    }
+}
