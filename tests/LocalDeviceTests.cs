@@ -31,6 +31,7 @@ public class LocalDeviceTests
         {
             MatroxSv2LocalDevice.ExtraLogging = true;
             device.CopyTools();
+            device.CopyTools();
         }
         finally
         {

@@ -382,7 +382,7 @@ namespace Matrox
 
             string IP = string.Empty;
             List<string> response;
-            RunCommand(@"ifconfig | grep 'HWaddr'", out response);
+            RunCommand(@"ifconfig | grep -A1 'HWaddr'", out response);
             for (int i = 0; i < response.Count; i++)
             {
                 if (response[i].StartsWith(adapterType)) // Must be exact as we want to filter stuff like the Wii LAN as well.
@@ -842,9 +842,6 @@ namespace Matrox
                 SetUpdateRegister(UpdateRegisterState.Updating, setRegisterPercent ? percentage : 0);
             }
 
-            message = "[" + DateTime.Now.ToString(@"yyyy-MM-dd H:mm:ss") + "] " + message;
-
-
             if (message.StartsWith("Updating") && message.Contains("seconds to complete"))
             {
                 string time = message.Split(new string[] { "took" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries)[0];
@@ -903,6 +900,8 @@ namespace Matrox
 
                 RunCommand(@"/tmp/tools/MvxLcdDemo -i -r 10 -p1 ""===== UPDATING =====" + "\" -p2 \"" + progress + "\"");
             }
+            message = "[" + DateTime.Now.ToString(@"yyyy-MM-dd H:mm:ss") + "] " + message;
+
             int percent = percentToAdd >= 0 ? percentage : percentToAdd; // option for -1 to pass a message and not a percent.
             updateDelegate.Invoke(percent, message);
             logLocker.ExitWriteLock();

@@ -12,6 +12,63 @@ namespace Matrox
     public partial class MatroxSv2Firmware
     {
         /// <summary>
+        /// Update the components that CanUpdate left selected in the update package.
+        /// </summary>
+        /// <param name="fileContents">Firmware update package structure, as CanUpdate left it.</param>
+        /// <returns>Returns one of the UpdateReturnState.</returns>
+        public UpdateReturnState UpdateComponents(MatroxSv2FirmwareComponents.UpdatePackageContents fileContents)
+        {
+            this.fileContents = fileContents;
+            componentInstallFailed = false;
+            percentage = 0;
+
+            int totalWeight = 0;
+            foreach (MatroxSv2FirmwareComponents.FirmwareComponent component in fileContents.FirmwareComponentList)
+            {
+                totalWeight += component.Weight;
+            }
+            foreach (MatroxSv2FirmwareComponents.FirmwareComponent component in fileContents.FirmwareComponentList)
+            {
+                component.Percentage = 100 * component.Weight / totalWeight;
+            }
+
+            bool rebootToContinue;
+            UpdateComponentsThread(fileContents.FirmwareComponentList, fileContents.DevicePath, GetRootMountDevice(), out rebootToContinue);
+            DevicePersistentInfo.CommitChangesToFile(fileContents.DevicePath);
+
+            UpdateReturnState result = UpdateReturnState.Success;
+            if (componentInstallFailed)
+            {
+                result = UpdateReturnState.DeviceCannotBeUpdated;
+            }
+            else
+            {
+                foreach (MatroxSv2FirmwareComponents.FirmwareComponent component in fileContents.FirmwareComponentList)
+                {
+                    if (rebootToContinue || (!component.Completed && component.RebootRequired))
+                    {
+                        result = UpdateReturnState.RequiresRestartToContinue;
+                        break;
+                    }
+                    if (!component.Completed)
+                    {
+                        result = UpdateReturnState.DeviceCannotBeUpdated;
+                    }
+                }
+            }
+
+            if (result == UpdateReturnState.Success)
+            {
+                SetUpdateRegister(UpdateRegisterState.UpdateComplete, 100);
+            }
+            else
+            {
+                SetUpdateRegister(UpdateRegisterState.UpdateFailed, percentage);
+            }
+            return result;
+        }
+
+        /// <summary>
         /// Update the provided sorted list of selected components.
         /// </summary>
         /// <param name="componentList">List of components to update.</param>

@@ -89,7 +89,7 @@ namespace Matrox
         /// <summary>
         /// List of firmware components used to track what components are in use by an action
         /// </summary>
-        private List<ItemLock> itemLockList;
+        private List<ItemLock> itemLockList = new List<ItemLock>();
 
         private volatile int percentage;
 
@@ -262,6 +262,8 @@ namespace Matrox
 
             try
             {
+                this.updateParameters = updateParameters;
+
                 this.updateAllSelectedComponents = (updateParameters & UpdateParameters.UpdateAllSelectedComponents) == UpdateParameters.UpdateAllSelectedComponents;
 
                 this.ModifyParFileRebrand = (updateParameters & UpdateParameters.ForceParFileUpdate) == UpdateParameters.ForceParFileUpdate;
@@ -865,6 +867,8 @@ namespace Matrox
                             ProgressReport(-1, GetResource("FirmwareVersionNoUpdate").Replace("%current%", Version), false);
                         }
                     }
+
+                    totalComponentCount = fileContents.FirmwareComponentList.Count;
 
                     // The result is cached even on failure; later calls with CanUpdateResultCached
                     // set return it without touching the device.

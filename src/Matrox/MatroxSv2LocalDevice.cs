@@ -37,7 +37,7 @@ namespace Matrox
             // SourceFolder is concatenated directly, so it must end with a path separator.
             Firmware.RunCommand("tar -zxf " + QuoteForShell(SourceFolder + "Tools.tar.gz") + " -C /tmp/tools/");
             Firmware.RunCommand("/bin/chmod +x /tmp/tools/*");
-            Firmware.RunCommand("unzip " + QuoteForShell(SourceFolder + "FirmwareUpdaterbackground.zip") + " '*.png' -o -d /tmp/tools/");
+            Firmware.RunCommand("unzip -o " + QuoteForShell(SourceFolder + "FirmwareUpdaterbackground.zip") + " '*.png' -d /tmp/tools/");
         }
 
         private static string QuoteForShell(string value)
