@@ -175,5 +175,13 @@ public class UpdateTests
         Assert.Equal("MAIN_IMAGE\nSETUP\n", File.ReadAllText(unit["/rw/firmware/cl"]));
         Assert.True(File.Exists(unit["/rw/firmware/new/update.xml"]));
         Assert.True(File.Exists(unit["/rw/firmware/new/setup.sh"]));
+
+        File.Delete(unit["/rw/firmware/go"]);
+        contents = Package(image + Setup);
+        Assert.Equal(UpdateReturnState.Success, firmware.CanUpdate(contents, UpdateParameters.UpdateAllSelectedComponents | UpdateParameters.CloudUpdate));
+        Assert.Equal(0, firmware.ComponentRequiresRestart(contents, true));
+        firmware.SendRestartCommand();
+        Assert.False(File.Exists(unit["/rw/firmware/go"]));
+        Assert.DoesNotContain("reboot ", unit.Log.Split('\n'));
     }
 }
