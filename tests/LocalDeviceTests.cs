@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -13,10 +12,7 @@ public class LocalDeviceTests
     {
         PackageFolder package = new PackageFolder();
         package.Write("newtool", "#!/bin/sh\necho new tool\n");
-        using (Process tar = Process.Start("tar", "-czf " + package.Path + "Tools.tar.gz -C " + package.Path + " newtool"))
-        {
-            tar.WaitForExit();
-        }
+        package.TarGz("Tools.tar.gz", string.Empty, "newtool");
         using (ZipArchive zip = ZipFile.Open(package.Path + "FirmwareUpdaterbackground.zip", ZipArchiveMode.Create))
         {
             zip.CreateEntry("FirmwareUpdaterbackground.png");

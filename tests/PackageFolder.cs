@@ -31,6 +31,17 @@ public class PackageFolder
         Write(name + ".xml.sig", "signature");
     }
 
+    /// <summary>
+    /// Writes archive, a tar.gz of the files of folder (both in this package folder)
+    /// </summary>
+    public void TarGz(string archive, string folder, string files)
+    {
+        using (System.Diagnostics.Process tar = System.Diagnostics.Process.Start("tar", "-czf " + Path + archive + " -C " + Path + folder + " " + files))
+        {
+            tar.WaitForExit();
+        }
+    }
+
     public static string Md5(string text)
     {
         StringBuilder result = new StringBuilder();

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Matrox;
@@ -27,10 +26,7 @@ public class UpdateTests
         package.Write("setup.sh", "#!/bin/sh\necho 1.0.0 > /etc/setup.version\n");
         Directory.CreateDirectory(package.Path + "app/opt/application");
         File.WriteAllText(package.Path + "app/opt/application/version", "2.1.0\n");
-        using (Process tar = Process.Start("tar", "-czf " + package.Path + "application.tar.gz -C " + package.Path + "app ."))
-        {
-            tar.WaitForExit();
-        }
+        package.TarGz("application.tar.gz", "app", ".");
         package.WriteSigned("update", "<UpdatePackage><MinimumHardwareVersion>" + minimumHardwareVersion + "</MinimumHardwareVersion><MaximumHardwareVersion>3</MaximumHardwareVersion><DevicePath>/dev/mmcblk0</DevicePath>" + components + "</UpdatePackage>");
         unit = unit ?? new Unit();
         Environment.SetEnvironmentVariable("SV2_DEVICE_SHARE", package.Path);
