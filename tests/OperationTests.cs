@@ -29,6 +29,7 @@ public class OperationTests
         Assert.Equal("127.0.0.2", address.CurrentAddress);
         Assert.Equal("001122334455", address.MacAddress);
         Assert.Equal(PackageFolder.Md5("console=ttyS0,115200 root=/dev/mmcblk0p3 rootwait\n"), firmware.GetFileMD5("/proc/cmdline"));
+        Assert.Equal(string.Empty, firmware.GetFileMD5("/missing"));
         File.AppendAllText(unit["/var/lib/device/processes"], "400 root mono Status.WebServiceHost.exe\n");
         Assert.True(firmware.IsWebServiceRunning("Status"));
         Assert.False(firmware.IsWebServiceRunning("Control"));

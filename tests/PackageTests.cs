@@ -70,6 +70,7 @@ public class PackageTests
         Assert.Equal(3, components["SSH"].Weight);
         Assert.Equal(1, components["PART"].Weight);
         Assert.Equal(PackageFolder.Md5("application"), components["APP"].VersionList[0]);
+        Assert.Equal(PackageFolder.Md5("application") + "-oem", package.Version);
         Assert.Equal(11, components["APP"].Size);
         Assert.Equal(Importance.Primary, components["APP"].ComponentImportance);
         Assert.Equal(PackageFolder.Md5("edid data"), components["EDID_PANEL"].VersionList[0]);
@@ -160,7 +161,7 @@ public class PackageTests
     }
 
     [Fact]
-    public void GetRequiredFilesListCountsComponentAndChildFiles()
+    public void GetRequiredFilesListCountsComponentChildAndSharedFilesOnce()
     {
         PackageFolder folder = new PackageFolder();
         folder.Write("arp1.bin", "12");
@@ -170,7 +171,8 @@ public class PackageTests
         folder.WriteSigned("pkg", "<Contents><SupportFile><File>Tools.tar.gz</File><Size>100</Size><MD5>x</MD5></SupportFile>"
             + "<Run><Name>ARP</Name><Prototype>echo 0</Prototype><File>arp%index%.bin</File><VersionCommand>v</VersionCommand><Version>1</Version></Run>"
             + "<FileSystem><Name>A</Name><File>a.bin</File><Version>1</Version><Child>ARP</Child></FileSystem>"
-            + "<FileSystem><Name>B</Name><File>b.bin</File><Version>1</Version></FileSystem></Contents>");
+            + "<FileSystem><Name>B</Name><File>b.bin</File><Version>1</Version></FileSystem>"
+            + "<FileSystem><Name>C</Name><File>a.bin</File><Version>1</Version></FileSystem></Contents>");
         UpdatePackageContents package = ReadOne(folder);
         package.FirmwareComponentList.RemoveAt(1);
         string[] selected = { "pkg.xml", "pkg.xml.sig", "Tools.tar.gz", "a.bin", "arp1.bin", "arp2.bin" };

@@ -24,11 +24,14 @@ public class Unit
         Environment.SetEnvironmentVariable("SV2_DEVICE_ROOT", Root);
         Environment.SetEnvironmentVariable("SV2_DEVICE_SHARE", string.Join(":", shares));
         Messages = new List<string>();
+        Percents = new List<int>();
     }
 
     public string Root { get; private set; }
 
     public List<string> Messages { get; private set; }
+
+    public List<int> Percents { get; private set; }
 
     /// <summary>
     /// Path on this machine of a file of the unit
@@ -45,7 +48,7 @@ public class Unit
 
     public MatroxSv2LocalDevice Device(string sourceFolder = "/tmp/")
     {
-        MatroxSv2LocalDevice device = new MatroxSv2LocalDevice((percent, message) => Messages.Add(message), sourceFolder, null);
+        MatroxSv2LocalDevice device = new MatroxSv2LocalDevice((percent, message) => { Percents.Add(percent); Messages.Add(message); }, sourceFolder, null);
         device.Firmware.ProductInformation = new ProductInformation();
         return device;
     }

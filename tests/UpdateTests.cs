@@ -10,7 +10,7 @@ using static Matrox.MatroxSv2FirmwareComponents;
 public class UpdateTests
 {
     const string Setup = "<Run><Name>SETUP</Name><File>setup.sh</File><Path>p3</Path><Command>%source%setup.sh</Command><VersionCommand>cat /etc/setup.version || echo none ; echo $?</VersionCommand><Version>1.0.0</Version></Run>";
-    const string Application = "<FileSystem><Name>APPLICATION</Name><PrimaryComponent/><File>application.tar.gz</File><Path>p3</Path><VersionCommand>cat %mount%/opt/application/version || echo none ; echo $?</VersionCommand><Version>2.1.0</Version><Weight>2</Weight></FileSystem>";
+    const string Application = "<FileSystem><Name>APPLICATION</Name><PrimaryComponent/><File>application.tar.gz</File><Path>p3</Path><VersionCommand>cat %mount%/opt/application/version || echo none ; echo $?</VersionCommand><Version>2.1.0</Version><Weight>4</Weight></FileSystem>";
     const string Service = "<Service><Name>WEB_SERVER</Name><ServiceName>webserver</ServiceName><Path>p3</Path><Version>enable</Version></Service>";
 
     PackageFolder package;
@@ -24,6 +24,7 @@ public class UpdateTests
     {
         package = new PackageFolder();
         package.Write("setup.sh", "#!/bin/sh\necho 1.0.0 > /etc/setup.version\n");
+        package.Write("monitor-1.2.3-1.x86_64.rpm", "rpm");
         Directory.CreateDirectory(package.Path + "app/opt/application");
         File.WriteAllText(package.Path + "app/opt/application/version", "2.1.0\n");
         package.TarGz("application.tar.gz", "app", ".");
@@ -88,10 +89,36 @@ public class UpdateTests
         Assert.Equal("2.1.0\n", File.ReadAllText(unit["/opt/application/version"]));
         Assert.Equal(new[] { "SETUP=1.0.0", "APPLICATION=2.1.0", "WEB_SERVER=enable" }, File.ReadAllLines(unit["/rw/firmware/info3.gg"]));
         Assert.Equal(new[] { "SETUP,2", "APPLICATION,2", "WEB_SERVER,2" }, File.ReadAllLines(unit["/rw/firmware/updatetime.csv"]));
-        Assert.Equal(new[] { 25, 50, 25 }, contents.FirmwareComponentList.Select(component => component.Percentage));
-        Assert.Contains("MvxLcdDemo -i -r 10 -p1 ===== UPDATING ===== -p2 #####---------------", unit.Log);
+        Assert.Equal(new[] { 16, 66, 18 }, contents.FirmwareComponentList.Select(component => component.Percentage));
+        Assert.Equal(100, unit.Percents.Last());
+        Assert.Contains("MvxLcdDemo -i -r 10 -p1 ===== UPDATING ===== -p2 ####----------------", unit.Log);
         Assert.Equal("SolvitraReg -w 0x1EFC 0x00000464", unit.Log.Split('\n').Last(line => line.StartsWith("SolvitraReg -w")));
         Assert.Equal(UpdateReturnState.UpdateNotRequired, unit.Device(package.Path).Firmware.CanUpdate(Package(Setup + Application + Service), 0));
+    }
+
+    [Fact]
+    public void RpmComponentIsInstalledAndQueriedOnTheUnit()
+    {
+        UpdatePackageContents contents = Package("<FileSystem><Name>MONITOR</Name><File>monitor-1.2.3-1.x86_64.rpm</File><Path>p3</Path><VersionCommand>rpm -q --queryformat '%{version}-%{release}\\n' monitor ; echo $?</VersionCommand><Version>1.2.3-1</Version></FileSystem>");
+        Assert.Equal(UpdateReturnState.Success, firmware.CanUpdate(contents, 0));
+
+        Assert.Equal(UpdateReturnState.Success, firmware.UpdateComponents(contents));
+
+        Assert.Equal("monitor 1.2.3 1 rpm", File.ReadAllText(unit["/var/lib/rpm/installed"]).Trim());
+        Assert.Equal("MONITOR=1.2.3-1", File.ReadAllLines(unit["/rw/firmware/info3.gg"]).Single());
+    }
+
+    [Fact]
+    public void LocalUpdaterOutsideTheMainRootMustRestartToContinue()
+    {
+        unit = new Unit();
+        File.WriteAllText(unit["/proc/cmdline"], "console=ttyS0,115200 root=/dev/mmcblk0p1 rootwait\n");
+
+        UpdatePackageContents contents = Package(Setup);
+        Assert.Equal(UpdateReturnState.Success, firmware.CanUpdate(contents, 0));
+
+        contents = Package(Setup);
+        Assert.Equal(UpdateReturnState.RequiresRestartToContinue, firmware.CanUpdate(contents, 0, null, true));
     }
 
     [Fact]

@@ -31,7 +31,7 @@ namespace UpdateExample
 
             device.CopyTools();
             Console.WriteLine("Locked: " + device.Lock());
-            UpdateReturnState check = firmware.CanUpdate(package, 0);
+            UpdateReturnState check = firmware.CanUpdate(package, 0, null, true);
             Console.WriteLine("CanUpdate: " + check);
             if (check == UpdateReturnState.Success)
             {

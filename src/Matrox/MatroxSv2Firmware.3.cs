@@ -414,7 +414,7 @@ namespace Matrox
         {
             string result = string.Empty;
             List<string> response;
-            RunCommand(@"/usr/bin/md5sum " + ShellQuote(filePath) + " | cut -f1 -d ' ' ; echo $?", out response);
+            RunCommand(@"set -o pipefail ; /usr/bin/md5sum " + ShellQuote(filePath) + " | cut -f1 -d ' ' ; echo $?", out response);
             if (response[response.Count - 1] == "0")
             {
                 result = response[0];

@@ -27,9 +27,12 @@ namespace Matrox
             {
                 totalWeight += component.Weight;
             }
-            foreach (MatroxSv2FirmwareComponents.FirmwareComponent component in fileContents.FirmwareComponentList)
+            int remainingPercentage = 100;
+            for (int componentIndex = 0; componentIndex < fileContents.FirmwareComponentList.Count; componentIndex++)
             {
-                component.Percentage = 100 * component.Weight / totalWeight;
+                MatroxSv2FirmwareComponents.FirmwareComponent component = fileContents.FirmwareComponentList[componentIndex];
+                component.Percentage = componentIndex < fileContents.FirmwareComponentList.Count - 1 ? 100 * component.Weight / totalWeight : remainingPercentage;
+                remainingPercentage -= component.Percentage;
             }
 
             bool rebootToContinue;

@@ -254,11 +254,12 @@ namespace Matrox
         /// <param name="fileContents">Firmware update package structure</param>
         /// <param name="updateParameters">Flags controlling how components are selected for the update</param>
         /// <param name="versionList">List of components and current version of device</param>
+        /// <param name="localUpdaterProcess">True when the updater runs on the SV2 unit itself</param>
         /// <returns>Returns one of the UpdateReturnState</returns>
-        public UpdateReturnState CanUpdate(MatroxSv2FirmwareComponents.UpdatePackageContents fileContents, UpdateParameters updateParameters, List<NameValuePair> versionList = null)
+        public UpdateReturnState CanUpdate(MatroxSv2FirmwareComponents.UpdatePackageContents fileContents, UpdateParameters updateParameters, List<NameValuePair> versionList = null, bool localUpdaterProcess = false)
         {
             UpdateReturnState result = UpdateReturnState.Success;
-            this.localUpdaterProcess = this.localUpdaterProcess;
+            this.localUpdaterProcess = localUpdaterProcess;
 
             try
             {

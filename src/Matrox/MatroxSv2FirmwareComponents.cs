@@ -562,8 +562,11 @@ namespace Matrox
                     }
                     if (!string.IsNullOrWhiteSpace(firmwareComponent.UpdateFileName))
                     {
-                        fileList.Add(firmwareComponent.UpdateFileName);
-                        totalFileSize += firmwareComponent.Size;
+                        if (!fileList.Contains(firmwareComponent.UpdateFileName))
+                        {
+                            fileList.Add(firmwareComponent.UpdateFileName);
+                            totalFileSize += firmwareComponent.Size;
+                        }
                         AddChildComponentFiles(fileList, firmwareComponent, sourceFolder, ref totalFileSize);
                     }
                 }
@@ -579,8 +582,11 @@ namespace Matrox
                     }
                     if (!string.IsNullOrWhiteSpace(firmwareComponent.UpdateFileName))
                     {
-                        fileList.Add(firmwareComponent.UpdateFileName);
-                        totalFileSize += firmwareComponent.Size;
+                        if (!fileList.Contains(firmwareComponent.UpdateFileName))
+                        {
+                            fileList.Add(firmwareComponent.UpdateFileName);
+                            totalFileSize += firmwareComponent.Size;
+                        }
                         AddChildComponentFiles(fileList, firmwareComponent, sourceFolder, ref totalFileSize);
                     }
                 }
@@ -1395,11 +1401,6 @@ namespace Matrox
                         for (int h = 0; h < contents.FirmwareComponentList.Count; ++h)
                         {
                             FirmwareComponent fwComponent = contents.FirmwareComponentList[h];
-                            if (fwComponent.ComponentImportance == Importance.Primary)
-                            {
-                                contents.Version = fwComponent.VersionList[0];
-                            }
-
                             if (string.IsNullOrWhiteSpace(fwComponent.UpdateFileMD5) && !string.IsNullOrWhiteSpace(fwComponent.UpdateFileName))
                             {
                                if (!fwComponent.UpdateFileName.Contains("%") && !fwComponent.UpdateFileName.Contains(" "))
@@ -1638,6 +1639,11 @@ namespace Matrox
                                 {
                                     fwComponent.VersionList[0] = string.Empty;
                                 }
+                            }
+
+                            if (fwComponent.ComponentImportance == Importance.Primary)
+                            {
+                                contents.Version = fwComponent.VersionList[0];
                             }
                         }
 
