@@ -8,6 +8,7 @@ using Matrox;
 using Xunit;
 using static Matrox.MatroxSv2FirmwareComponents;
 
+[Collection("Unit")]
 public class PackageTests
 {
     static UpdatePackageContents ReadOne(PackageFolder folder)
@@ -168,25 +169,35 @@ public class PackageTests
         folder.Write("arp2.bin", "345");
         folder.Write("a.bin", "aaaa");
         folder.Write("b.bin", "bbbbbbb");
+        folder.Write("licence.dat", "licence");
         folder.WriteSigned("pkg", "<Contents><SupportFile><File>Tools.tar.gz</File><Size>100</Size><MD5>x</MD5></SupportFile>"
             + "<Run><Name>ARP</Name><Prototype>echo 0</Prototype><File>arp%index%.bin</File><VersionCommand>v</VersionCommand><Version>1</Version></Run>"
             + "<FileSystem><Name>A</Name><File>a.bin</File><Version>1</Version><Child>ARP</Child></FileSystem>"
             + "<FileSystem><Name>B</Name><File>b.bin</File><Version>1</Version></FileSystem>"
-            + "<FileSystem><Name>C</Name><File>a.bin</File><Version>1</Version></FileSystem></Contents>");
+            + "<FileSystem><Name>C</Name><File>a.bin</File><Version>1</Version></FileSystem>"
+            + "<Run><Name>licence.dat</Name><FileRequired/><Version>1</Version></Run></Contents>");
         UpdatePackageContents package = ReadOne(folder);
         package.FirmwareComponentList.RemoveAt(1);
-        string[] selected = { "pkg.xml", "pkg.xml.sig", "Tools.tar.gz", "a.bin", "arp1.bin", "arp2.bin" };
-        string[] all = { "pkg.xml", "pkg.xml.sig", "Tools.tar.gz", "a.bin", "arp1.bin", "arp2.bin", "b.bin" };
+        string[] selected = { "pkg.xml", "pkg.xml.sig", "Tools.tar.gz", "a.bin", "arp1.bin", "arp2.bin", "licence.dat" };
+        string[] all = { "pkg.xml", "pkg.xml.sig", "Tools.tar.gz", "a.bin", "arp1.bin", "arp2.bin", "b.bin", "licence.dat" };
         long totalFileSize;
+        string currentDirectory = Directory.GetCurrentDirectory();
+        try
+        {
+            Directory.SetCurrentDirectory(folder.Path);
+            Assert.Equal(selected, MatroxSv2FirmwareComponents.GetRequiredFilesList(package, folder.Path, false, out totalFileSize));
+            Assert.Equal(116, totalFileSize);
+            Assert.Equal(all, MatroxSv2Firmware.GetRequiredFilesList(package, folder.Path, true));
 
-        Assert.Equal(selected, MatroxSv2FirmwareComponents.GetRequiredFilesList(package, folder.Path, false, out totalFileSize));
-        Assert.Equal(109, totalFileSize);
-        Assert.Equal(all, MatroxSv2Firmware.GetRequiredFilesList(package, folder.Path, true));
-
-        MatroxSv2Firmware firmware = new MatroxSv2Firmware(NoFileUnit.RunCommands, null, folder.Path, null);
-        Assert.Equal(selected, firmware.GetRequiredFilesList(package));
-        Assert.Equal(all, firmware.GetRequiredFilesList(package, true, out totalFileSize));
-        Assert.Equal(116, totalFileSize);
+            MatroxSv2Firmware firmware = new MatroxSv2Firmware(NoFileUnit.RunCommands, null, folder.Path, null);
+            Assert.Equal(selected, firmware.GetRequiredFilesList(package));
+            Assert.Equal(all, firmware.GetRequiredFilesList(package, true, out totalFileSize));
+            Assert.Equal(123, totalFileSize);
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(currentDirectory);
+        }
     }
 }
 

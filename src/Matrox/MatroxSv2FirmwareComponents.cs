@@ -579,6 +579,8 @@ namespace Matrox
                     if (firmwareComponent.RequiresComponentNameFileToExist && System.IO.File.Exists(firmwareComponent.Name) )
                     {
                         fileList.Add(firmwareComponent.Name);
+                        System.IO.FileInfo fileInfo = new System.IO.FileInfo(firmwareComponent.Name);
+                        totalFileSize += fileInfo.Length;
                     }
                     if (!string.IsNullOrWhiteSpace(firmwareComponent.UpdateFileName))
                     {
