@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading.Tasks;
 using Matrox;
 using Xunit;
 
@@ -46,5 +49,22 @@ public class LocalDeviceTests
         Assert.EndsWith(MatroxCommon.GetResourceString("ErrorLocalUpdaterOverwritingLockFile"), unit.Messages.Single());
         device.Unlock();
         Assert.False(File.Exists(unit["/rw/lock"]));
+
+        Task<List<string>> muchErrorOutput = Task.Run(() => unit.Run("printf '%0200000d' 0 >&2 ; echo done"));
+        Assert.True(muchErrorOutput.Wait(60000));
+        Assert.Equal("done", muchErrorOutput.Result.Single());
+
+        Directory.CreateDirectory("localhost.log");
+        try
+        {
+            MatroxSv2LocalDevice.ExtraLogging = true;
+            Assert.Throws<UnauthorizedAccessException>(() => unit.Run("true"));
+            Assert.True(Task.Run(() => Assert.Throws<UnauthorizedAccessException>(() => unit.Run("true"))).Wait(60000));
+        }
+        finally
+        {
+            MatroxSv2LocalDevice.ExtraLogging = false;
+            Directory.Delete("localhost.log");
+        }
     }
 }

@@ -50,6 +50,7 @@ public class PackageTests
   <Run><Name>OEM_VERSION_SUFFIX</Name><Version>%filecontents%</Version></Run>
   <FileSystem><Name>CERT</Name><File>cert.pem</File><Version>%fileidentity%</Version></FileSystem>
   <FileSystem><Name>LOGO</Name><File>logo.ppm</File><Version>1</Version></FileSystem>
+  <Service><Name>NTP</Name><ServiceName>ntpd</ServiceName></Service>
 </Contents>");
         folder.Write("pkg.xml.oem", "<Oem><UpnpIdentifier>OEM-tx</UpnpIdentifier><Manufacturer>Oem Inc</Manufacturer><ManufacturerUrl>http://oem.invalid</ManufacturerUrl><Model>Oem Model</Model></Oem>");
 
@@ -69,6 +70,7 @@ public class PackageTests
         Assert.IsType<NetworkAddress>(components["eth0 address"]);
         Assert.Equal("sshd", ((ServiceComponent)components["SSH"]).ServiceNameList.Single());
         Assert.Equal(3, components["SSH"].Weight);
+        Assert.Empty(components["NTP"].VersionList);
         Assert.Equal(1, components["PART"].Weight);
         Assert.Equal(PackageFolder.Md5("application"), components["APP"].VersionList[0]);
         Assert.Equal(PackageFolder.Md5("application") + "-oem", package.Version);
@@ -99,6 +101,10 @@ public class PackageTests
         malformed.WriteSigned("bad", "<Contents><Run>");
         XmlParseException exception = Assert.Throws<XmlParseException>(() => new MatroxSv2FirmwareComponents().ReadContentsFile(malformed.Path));
         Assert.Equal(malformed.Path + "bad.xml", exception.SourceFile);
+
+        PackageFolder noComponentLeft = new PackageFolder();
+        noComponentLeft.WriteSigned("pkg", "<Contents><Run><Name>A</Name><File>missing.bin</File><Version>1</Version></Run></Contents>");
+        Assert.Empty(ReadOne(noComponentLeft).FirmwareComponentList);
     }
 
     [Fact]
@@ -118,7 +124,7 @@ public class PackageTests
     static string ValidationPackage(string file, string supportFile, long size, string hashElement)
     {
         return "<Contents><SupportFile><File>" + supportFile + "</File><Size>4</Size><MD5>" + PackageFolder.Md5("tool") + "</MD5></SupportFile>"
-            + "<FileSystem><Name>A</Name><File>" + file + "</File><Size>" + size + "</Size><MD5>x</MD5>" + hashElement + "<Version>1</Version></FileSystem></Contents>";
+            + "<FileSystem><Name>A</Name><File>" + file + "</File><Size>" + size + "</Size>" + (file.StartsWith("sha-only") ? string.Empty : "<MD5>x</MD5>") + hashElement + "<Version>1</Version></FileSystem></Contents>";
     }
 
     [Fact]
@@ -154,10 +160,11 @@ public class PackageTests
 
         Assert.False(Validate("size.bin", "mismatch-tool", 8, string.Empty, messages));
         Assert.False(Validate("sha.bin", "mismatch-tool", 7, "<SHA256>0000</SHA256>", messages));
+        Assert.False(Validate("sha-only.bin", "mismatch-tool", 7, "<SHA256>0000</SHA256>", messages));
         Assert.False(Validate("missing.bin", "mismatch-tool", 7, string.Empty, messages));
         Assert.False(Validate("other.bin", "bad-tool", 7, string.Empty, messages));
 
-        Assert.Equal(new[] { "Size does not match for file: size.bin size=7", "SHA256 sum does not match for file: sha.bin Hash=", "Cannot find file: missing.bin", "Size does not match for file: bad-tool size=5" },
+        Assert.Equal(new[] { "Size does not match for file: size.bin size=7", "SHA256 sum does not match for file: sha.bin Hash=", "SHA256 sum does not match for file: sha-only.bin Hash=", "Cannot find file: missing.bin", "Size does not match for file: bad-tool size=5" },
             messages.Select(m => m.StartsWith("SHA256") ? m.Substring(0, m.IndexOf('=') + 1) : m));
     }
 

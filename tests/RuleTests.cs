@@ -86,7 +86,7 @@ public class RuleTests
     [Fact]
     public void CopyMakesComponentsOfTheSameKindWithTheirOwnVersions()
     {
-        UpdatePackageContents package = new UpdatePackageContents { FileName = "pkg.xml", DevicePath = "/dev/mmcblk0" };
+        UpdatePackageContents package = new UpdatePackageContents { FileName = "pkg.xml", DevicePath = "/dev/mmcblk0", NewServiceStack = true };
         ScriptComponent script = new ScriptComponent { Name = "RUN", Command = "run", VersionCommand = "version" };
         script.VersionList.Add("1");
         ServiceComponent service = new ServiceComponent { Name = "SVC" };
@@ -107,6 +107,7 @@ public class RuleTests
         Assert.Equal("1", script.VersionList[0]);
         Assert.Single(package.ServicesToStopBeforeUpdate);
         Assert.Equal("/dev/mmcblk0", copy.DevicePath);
+        Assert.True(copy.NewServiceStack);
     }
 }
 

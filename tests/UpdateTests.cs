@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Matrox;
 using Xunit;
 using static Matrox.MatroxSv2FirmwareComponents;
@@ -132,6 +133,12 @@ public class UpdateTests
         Assert.Equal(3, unit.Messages.Count(message => message.EndsWith("] Updating \"SETUP\".")));
         Assert.Contains(unit.Messages, message => message.EndsWith("The update of \"SETUP\" failed."));
         Assert.StartsWith("SolvitraReg -w 0x1EFC 0x000008", unit.Log.Split('\n').Last(line => line.StartsWith("SolvitraReg -w")));
+
+        unit = new Unit();
+        File.AppendAllText(unit["/var/lib/device/ifconfig"], "wlan0     Link encap:Ethernet  HWaddr 00:11:22:33:44:66\n          inet addr:10.0.0.4  Mask:255.255.255.0\n");
+        contents = Package("<Network><Name>wlan0 address</Name><Version>10.0.0.5</Version></Network>" + Setup.Replace("<Version>1.0.0", "<Version>9.9.9"));
+        Assert.Equal(UpdateReturnState.Success, firmware.CanUpdate(contents, 0));
+        Assert.Equal(UpdateReturnState.DeviceCannotBeUpdated, firmware.UpdateComponents(contents));
     }
 
     [Fact]
@@ -141,6 +148,13 @@ public class UpdateTests
 
         Assert.Equal(UpdateReturnState.DeviceCannotBeUpdated, firmware.CanUpdate(contents, 0));
         Assert.Contains(unit.Messages, message => message.Contains(MatroxCommon.GetResourceString("ErrorUnsupported")));
+
+        unit = new Unit();
+        File.WriteAllLines(unit["/etc/device/info1.gg"], File.ReadAllLines(unit["/etc/device/info1.gg"]).Where(line => !line.StartsWith("HardwareVersion=")));
+        File.WriteAllText(unit["/rw/firmware/hardwareversion"], "rev-a\n");
+        contents = Package(Setup, 2);
+        Assert.Equal(UpdateReturnState.Success, firmware.CanUpdate(contents, 0));
+        Assert.Equal(3, firmware.ProductInformation.HardwareRevision);
     }
 
     [Fact]
@@ -206,5 +220,11 @@ public class UpdateTests
         firmware.SendRestartCommand();
         Assert.False(File.Exists(unit["/rw/firmware/go"]));
         Assert.DoesNotContain("reboot ", unit.Log.Split('\n'));
+
+        unit = null;
+        contents = Package(image.Replace("<Path>", "<Later/><Requires>SETUP</Requires><Path>") + Setup);
+        Assert.Equal(UpdateReturnState.Success, firmware.CanUpdate(contents, 0));
+        Assert.True(Task.Run(() => Assert.Equal(0, firmware.ComponentRequiresRestart(contents, true))).Wait(60000));
+        Assert.Equal(new[] { "MAIN_IMAGE", "SETUP" }, Names(contents));
     }
 }

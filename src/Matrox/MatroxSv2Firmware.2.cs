@@ -73,6 +73,7 @@ namespace Matrox
                             List<string> output;
                             foreach (string serviceName in serviceComponent.ServiceNameList)
                             {
+                                serviceVersion = null;
                                 RunCommand("systemctl status " + serviceName, out output);
                                 foreach (string outputLine in output)
                                 {
@@ -370,13 +371,14 @@ namespace Matrox
 
                 if (mustRestart)
                 {
-                    // If a component can be performed later, and some component cannot be performed later, perform the later one last
+                    // If a component can be performed later, and some component cannot be performed later, perform the later one last;
+                    // a component that must run after this one does not count, since it could not be kept ahead of it
                     bool restartLater = false;
                     if (component.CanBePerformedLater)
                     {
                         for (int checkComponent = componentNumber + 1; checkComponent < fileContents.FirmwareComponentList.Count; checkComponent++)
                         {
-                            if (!fileContents.FirmwareComponentList[checkComponent].CanBePerformedLater)
+                            if (!fileContents.FirmwareComponentList[checkComponent].CanBePerformedLater && !component.RequiredAfterList.Contains(fileContents.FirmwareComponentList[checkComponent].Name))
                             {
                                 restartLater = true;
                                 break;

@@ -91,6 +91,7 @@ namespace Matrox
                 string localMountPath = null;
                 List<string> response = null;
                 bool componentUpdateSuccess = false;
+                immediateAddressChange = false;
 
                 if ((sv2DisplayProgress) && (component.Group == "SV2"))
                 {

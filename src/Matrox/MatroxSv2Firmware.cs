@@ -321,6 +321,8 @@ namespace Matrox
                                 // the revision from the device file.
                                 if (lines[lines.Count - 1] == "0" && int.TryParse(lines[0], out hwVer))
                                     this.ProductInformation.HardwareRevision = hwVer;
+                                else
+                                    hwVer = -1;
 
                                 // hwVer stays -1 when the file is missing or not numeric; the
                                 // revision then falls back to the package's maximum hardware

@@ -813,49 +813,62 @@ namespace Matrox
             {
                 bool alreadyValidated = false;
                 validatedSupportFileCacheListLocker.EnterUpgradeableReadLock();
-                foreach (SupportFile validatedFile in validatedSupportFileCacheList)
+                try
                 {
-                    if (validatedFile.Name == supportFile.Name)
+                    foreach (SupportFile validatedFile in validatedSupportFileCacheList)
                     {
-                        alreadyValidated = true;
-                        break;
-                    }
-                }
-
-                if (!alreadyValidated)
-                {
-                    if (System.IO.File.Exists(sourceFolder + supportFile.Name))
-                    {
-                        supportFile.FileLock = new System.IO.FileStream(sourceFolder + supportFile.Name, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-                        long fileSize = 0;
-                        string fileHash = string.Empty;
-                        bool useSha256 = !string.IsNullOrWhiteSpace(supportFile.SHA256);
-                        GetFileInfo(sourceFolder + supportFile.Name, useSha256, out fileSize, out fileHash, true);
-                        if (supportFile.Size == fileSize)
+                        if (validatedFile.Name == supportFile.Name)
                         {
-                            bool hashMatch = false;
-                            if (useSha256)
-                            {
-                                hashMatch = supportFile.SHA256.ToLower() == fileHash.ToLower();
-                            }
-                            else
-                            {
-                                hashMatch = supportFile.MD5.ToLower() == fileHash.ToLower();
-                            }
+                            alreadyValidated = true;
+                            break;
+                        }
+                    }
 
-                            if (hashMatch || supportFile.Name == "log4net.dll")     // There was a buggy ARM sv2 blop with sv2 with an old log4net.dll that was synced first, so ignore avoid that since it will still sync the component file lists anyway which it needs
+                    if (!alreadyValidated)
+                    {
+                        if (System.IO.File.Exists(sourceFolder + supportFile.Name))
+                        {
+                            supportFile.FileLock = new System.IO.FileStream(sourceFolder + supportFile.Name, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                            long fileSize = 0;
+                            string fileHash = string.Empty;
+                            bool useSha256 = !string.IsNullOrWhiteSpace(supportFile.SHA256);
+                            GetFileInfo(sourceFolder + supportFile.Name, useSha256, out fileSize, out fileHash, true);
+                            if (supportFile.Size == fileSize)
                             {
-                                validatedSupportFileCacheListLocker.EnterWriteLock();
-                                validatedSupportFileCacheList.Add(supportFile);
-                                validatedSupportFileCacheListLocker.ExitWriteLock();
+                                bool hashMatch = false;
+                                if (useSha256)
+                                {
+                                    hashMatch = supportFile.SHA256.ToLower() == fileHash.ToLower();
+                                }
+                                else
+                                {
+                                    hashMatch = supportFile.MD5.ToLower() == fileHash.ToLower();
+                                }
+
+                                if (hashMatch || supportFile.Name == "log4net.dll")     // There was a buggy ARM sv2 blop with sv2 with an old log4net.dll that was synced first, so ignore avoid that since it will still sync the component file lists anyway which it needs
+                                {
+                                    validatedSupportFileCacheListLocker.EnterWriteLock();
+                                    validatedSupportFileCacheList.Add(supportFile);
+                                    validatedSupportFileCacheListLocker.ExitWriteLock();
+                                }
+                                else
+                                {
+                                    // Description / GUI output should already be catalogued from earlier
+                                    if (null != updateDelegate)
+                                    {
+                                        updateDelegate(-1, (useSha256 ? "SHA256" : "MD5") + " sum does not match for file: " + supportFile.Name + " Hash=" + fileHash);
+                                        System.Console.WriteLine(" sum does not match for file: " + supportFile.Name + " Hash=" + fileHash);
+                                    }
+                                    componentsValidated = false;
+                                }
                             }
                             else
                             {
                                 // Description / GUI output should already be catalogued from earlier
                                 if (null != updateDelegate)
                                 {
-                                    updateDelegate(-1, (useSha256 ? "SHA256" : "MD5") + " sum does not match for file: " + supportFile.Name + " Hash=" + fileHash);
-                                    System.Console.WriteLine(" sum does not match for file: " + supportFile.Name + " Hash=" + fileHash);
+                                    updateDelegate(-1, "Size does not match for file: " + supportFile.Name + " size=" + fileSize.ToString());
+                                    System.Console.WriteLine("Size does not match for file: " + supportFile.Name + " size=" + fileSize.ToString());
                                 }
                                 componentsValidated = false;
                             }
@@ -865,24 +878,17 @@ namespace Matrox
                             // Description / GUI output should already be catalogued from earlier
                             if (null != updateDelegate)
                             {
-                                updateDelegate(-1, "Size does not match for file: " + supportFile.Name + " size=" + fileSize.ToString());
-                                System.Console.WriteLine("Size does not match for file: " + supportFile.Name + " size=" + fileSize.ToString());
+                                updateDelegate(-1, "Cannot find file: " + supportFile.Name);
+                                System.Console.WriteLine("Cannot find file " + supportFile.Name);
                             }
                             componentsValidated = false;
                         }
                     }
-                    else
-                    {
-                        // Description / GUI output should already be catalogued from earlier
-                        if (null != updateDelegate)
-                        {
-                            updateDelegate(-1, "Cannot find file: " + supportFile.Name);
-                            System.Console.WriteLine("Cannot find file " + supportFile.Name);
-                        }
-                        componentsValidated = false;
-                    }
                 }
-                validatedSupportFileCacheListLocker.ExitUpgradeableReadLock();
+                finally
+                {
+                    validatedSupportFileCacheListLocker.ExitUpgradeableReadLock();
+                }
 
                 if (!componentsValidated)
                 {
@@ -906,79 +912,84 @@ namespace Matrox
                     {
                         bool foundComponentInValidatedList = false;
                         validatedComponentCacheListLocker.EnterUpgradeableReadLock();
-                        foreach (FirmwareComponent fwc in validatedComponentCacheList)
+                        try
                         {
-                            if (fwc.UpdateFileName == firmwareComponent.UpdateFileName)
+                            foreach (FirmwareComponent fwc in validatedComponentCacheList)
                             {
-                                foundComponentInValidatedList = true;
-                                break;
-                            }
-                        }
-
-                        if (!foundComponentInValidatedList)
-                        {
-                            if (System.IO.File.Exists(sourceFolder + firmwareComponent.UpdateFileName))
-                            {
-                                if (!string.IsNullOrWhiteSpace(firmwareComponent.UpdateFileMD5))
+                                if (fwc.UpdateFileName == firmwareComponent.UpdateFileName)
                                 {
-                                    firmwareComponent.FileLock = new System.IO.FileStream(sourceFolder + firmwareComponent.UpdateFileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-                                    long fileSize = 0;
-                                    string fileHash = string.Empty;
-                                    bool useSha256 = !string.IsNullOrWhiteSpace(firmwareComponent.UpdateFileSha256);
-                                    GetFileInfo(sourceFolder + firmwareComponent.UpdateFileName, useSha256, out fileSize, out fileHash, true);
-                                    if (firmwareComponent.Size == fileSize)
+                                    foundComponentInValidatedList = true;
+                                    break;
+                                }
+                            }
+
+                            if (!foundComponentInValidatedList)
+                            {
+                                if (System.IO.File.Exists(sourceFolder + firmwareComponent.UpdateFileName))
+                                {
+                                    if (!string.IsNullOrWhiteSpace(firmwareComponent.UpdateFileMD5) || !string.IsNullOrWhiteSpace(firmwareComponent.UpdateFileSha256))
                                     {
-                                        bool hashMatch = false;
-                                        if (useSha256)
+                                        firmwareComponent.FileLock = new System.IO.FileStream(sourceFolder + firmwareComponent.UpdateFileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                                        long fileSize = 0;
+                                        string fileHash = string.Empty;
+                                        bool useSha256 = !string.IsNullOrWhiteSpace(firmwareComponent.UpdateFileSha256);
+                                        GetFileInfo(sourceFolder + firmwareComponent.UpdateFileName, useSha256, out fileSize, out fileHash, true);
+                                        if (firmwareComponent.Size == fileSize)
                                         {
-                                            hashMatch = firmwareComponent.UpdateFileSha256.ToLower() == fileHash.ToLower();
-                                        }
-                                        else
-                                        {
-                                            hashMatch = firmwareComponent.UpdateFileMD5.ToLower() == fileHash.ToLower();
-                                        }
-                                        if (hashMatch)
-                                        {
-                                            validatedComponentCacheListLocker.EnterWriteLock();
-                                            validatedComponentCacheList.Add(firmwareComponent);
-                                            validatedComponentCacheListLocker.ExitWriteLock();
+                                            bool hashMatch = false;
+                                            if (useSha256)
+                                            {
+                                                hashMatch = firmwareComponent.UpdateFileSha256.ToLower() == fileHash.ToLower();
+                                            }
+                                            else
+                                            {
+                                                hashMatch = firmwareComponent.UpdateFileMD5.ToLower() == fileHash.ToLower();
+                                            }
+                                            if (hashMatch)
+                                            {
+                                                validatedComponentCacheListLocker.EnterWriteLock();
+                                                validatedComponentCacheList.Add(firmwareComponent);
+                                                validatedComponentCacheListLocker.ExitWriteLock();
+                                            }
+                                            else
+                                            {
+                                                // Description / GUI output should already be catalogued from earlier
+                                                if (null != updateDelegate)
+                                                {
+                                                    updateDelegate(-1, (useSha256 ? "SHA256" : "MD5") + " sum does not match for file: " + firmwareComponent.UpdateFileName + " Hash=" + fileHash);
+                                                    System.Console.WriteLine(" sum does not match for file: " + firmwareComponent.UpdateFileName + " Hash=" + fileHash);
+                                                }
+                                                componentsValidated = false;
+                                            }
                                         }
                                         else
                                         {
                                             // Description / GUI output should already be catalogued from earlier
                                             if (null != updateDelegate)
                                             {
-                                                updateDelegate(-1, (useSha256 ? "SHA256" : "MD5") + " sum does not match for file: " + firmwareComponent.UpdateFileName + " Hash=" + fileHash);
-                                                System.Console.WriteLine(" sum does not match for file: " + firmwareComponent.UpdateFileName + " Hash=" + fileHash);
+                                                updateDelegate(-1, "Size does not match for file: " + firmwareComponent.UpdateFileName + " size=" + fileSize.ToString());
+                                                System.Console.WriteLine("Size does not match for file: " + firmwareComponent.UpdateFileName + " size=" + fileSize.ToString());
                                             }
                                             componentsValidated = false;
                                         }
                                     }
-                                    else
-                                    {
-                                        // Description / GUI output should already be catalogued from earlier
-                                        if (null != updateDelegate)
-                                        {
-                                            updateDelegate(-1, "Size does not match for file: " + firmwareComponent.UpdateFileName + " size=" + fileSize.ToString());
-                                            System.Console.WriteLine("Size does not match for file: " + firmwareComponent.UpdateFileName + " size=" + fileSize.ToString());
-                                        }
-                                        componentsValidated = false;
-                                    }
                                 }
-                            }
-                            else
-                            {
-                                // Description / GUI output should already be catalogued from earlier
-                                if (null != updateDelegate)
+                                else
                                 {
-                                    updateDelegate(-1, "Cannot find file: " + firmwareComponent.UpdateFileName);
-                                    System.Console.WriteLine("Cannot find file: " + firmwareComponent.UpdateFileName);
+                                    // Description / GUI output should already be catalogued from earlier
+                                    if (null != updateDelegate)
+                                    {
+                                        updateDelegate(-1, "Cannot find file: " + firmwareComponent.UpdateFileName);
+                                        System.Console.WriteLine("Cannot find file: " + firmwareComponent.UpdateFileName);
+                                    }
+                                    componentsValidated = false;
                                 }
-                                componentsValidated = false;
                             }
                         }
-
-                        validatedComponentCacheListLocker.ExitUpgradeableReadLock();
+                        finally
+                        {
+                            validatedComponentCacheListLocker.ExitUpgradeableReadLock();
+                        }
                         if (!componentsValidated)
                         {
                             return componentsValidated;
@@ -1623,7 +1634,7 @@ namespace Matrox
                                     }
                                 }
                             }
-                            else if (fwComponent.VersionList[0].ToLower() == "%filecontents%")
+                            else if (fwComponent.VersionList.Count > 0 && fwComponent.VersionList[0].ToLower() == "%filecontents%")
                             {
                                 if (System.IO.File.Exists(sourceFolder + fwComponent.Name))
                                 {
@@ -1876,7 +1887,7 @@ namespace Matrox
                             contents.CompleteFirmwareComponentList.Add(component);
                         }
 
-                        if (!primaryChecked)
+                        if (!primaryChecked && contents.FirmwareComponentList.Count > 0)
                         {
                             contents.FirmwareComponentList[contents.FirmwareComponentList.Count - 1].ComponentImportance = Importance.Primary;
                         }
@@ -1998,6 +2009,7 @@ namespace Matrox
             returningContents.ExcludedPcbRevisionList = fileContents.ExcludedPcbRevisionList;
             returningContents.Version = fileContents.Version;
             returningContents.RequiresEula = fileContents.RequiresEula;
+            returningContents.NewServiceStack = fileContents.NewServiceStack;
             returningContents.SuppressFinalReboot = fileContents.SuppressFinalReboot;
             if (fileContents.PreRequisiteUpdatePackage != null)
             {

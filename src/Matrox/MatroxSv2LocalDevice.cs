@@ -78,20 +78,26 @@ namespace Matrox
             if (ExtraLogging)
             {
                 logLocker.EnterWriteLock();
-                System.IO.StreamWriter streamWriter = System.IO.File.AppendText(ExtraLoggingFile);
-                streamWriter.WriteLine("Commands:");
                 try
                 {
-                    foreach (string command in commands)
+                    System.IO.StreamWriter streamWriter = System.IO.File.AppendText(ExtraLoggingFile);
+                    streamWriter.WriteLine("Commands:");
+                    try
                     {
-                        streamWriter.WriteLine(command);
+                        foreach (string command in commands)
+                        {
+                            streamWriter.WriteLine(command);
+                        }
                     }
+                    catch
+                    {
+                    }
+                    streamWriter.Close();
                 }
-                catch
+                finally
                 {
+                    logLocker.ExitWriteLock();
                 }
-                streamWriter.Close();
-                logLocker.ExitWriteLock();
             }
             System.Collections.Generic.List<string> errorResponse = null;
             if (ExtraLogging)
@@ -121,6 +127,9 @@ namespace Matrox
 
             string stdout = string.Empty;
             string stderr = string.Empty;
+            // Stderr is drained alongside stdout, so a command writing much to stderr cannot fill its
+            // pipe and block bash before stdout ends.
+            System.Threading.Tasks.Task<string> errorOutput = process.StandardError.ReadToEndAsync();
             // Reads stdout to end of stream, which arrives only once bash has run "exit".
             while (stdout != null)
             {
@@ -132,15 +141,17 @@ namespace Matrox
                     response.Add(stdout);
                 }
             }
-            // Stderr is read after stdout is drained; Peek of -1 ends the loop so it does not
-            // block. Stderr lines are kept only for logging, never returned.
+            // Stderr lines are split from what was drained; Peek of -1 ends the loop. Stderr lines
+            // are kept only for logging, never returned.
+            System.IO.StringReader standardError = new System.IO.StringReader(errorOutput.Result);
+            process.Close();
             while (stderr != null)
             {
-                if (process.StandardError.Peek() == -1)
+                if (standardError.Peek() == -1)
                 {
                     break;
                 }
-                stderr = process.StandardError.ReadLine();
+                stderr = standardError.ReadLine();
                 if (stderr != null)
                 {
                     if (ExtraLogging)
@@ -153,37 +164,43 @@ namespace Matrox
             if (ExtraLogging)
             {
                 logLocker.EnterWriteLock();
-                System.IO.StreamWriter streamWriter = System.IO.File.AppendText(ExtraLoggingFile);
-                if (response.Count > 0)
+                try
                 {
-                    try
+                    System.IO.StreamWriter streamWriter = System.IO.File.AppendText(ExtraLoggingFile);
+                    if (response.Count > 0)
                     {
-                        streamWriter.WriteLine("Responses:");
-                        foreach (string s in response)
+                        try
                         {
-                            streamWriter.WriteLine(s);
+                            streamWriter.WriteLine("Responses:");
+                            foreach (string s in response)
+                            {
+                                streamWriter.WriteLine(s);
+                            }
+                        }
+                        catch
+                        {
                         }
                     }
-                    catch
+                    if (errorResponse.Count > 0)
                     {
-                    }
-                }
-                if (errorResponse.Count > 0)
-                {
-                    try
-                    {
-                        streamWriter.WriteLine("Errors:");
-                        foreach (string s in errorResponse)
+                        try
                         {
-                            streamWriter.WriteLine(s);
+                            streamWriter.WriteLine("Errors:");
+                            foreach (string s in errorResponse)
+                            {
+                                streamWriter.WriteLine(s);
+                            }
+                        }
+                        catch
+                        {
                         }
                     }
-                    catch
-                    {
-                    }
+                    streamWriter.Close();
                 }
-                streamWriter.Close();
-                logLocker.ExitWriteLock();
+                finally
+                {
+                    logLocker.ExitWriteLock();
+                }
             }
             return 0;
         }

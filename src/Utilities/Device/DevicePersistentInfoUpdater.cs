@@ -434,11 +434,9 @@ namespace Utilities.Device
 							bool match = false;
 							foreach (KeyValuePair<string, string> pair in PersistentInfo3)
 							{
-								// Lines whose start matches a record key are dropped here and
-								// rewritten below with the record's value; prefix matching means a
-								// key like "AB" also drops a line "ABC=...", and matching is
-								// case-sensitive against upper-case keys.
-								if (line.StartsWith(pair.Key))
+								// Lines whose name, in any case, is a record key are dropped here
+								// and rewritten below with the record's value.
+								if (line.Split('=')[0].ToUpperInvariant() == pair.Key)
 								{
 									match = true;
 									break;
