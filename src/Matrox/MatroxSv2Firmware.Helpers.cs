@@ -20,33 +20,33 @@ namespace Matrox
 		{
 			foreach (string requiredAfter in firmwareComponent.RequiredAfterList)
 			{
-				bool flag = false;
-				for (int num = 0; num < componentListBeingAddedInto.Count; num++)
+				bool alreadyIncluded = false;
+				for (int existingIndex = 0; existingIndex < componentListBeingAddedInto.Count; existingIndex++)
 				{
-					MatroxSv2FirmwareComponents.FirmwareComponent firmwareComponent2 = componentListBeingAddedInto[num];
-					if (firmwareComponent2.Name == requiredAfter)
+					MatroxSv2FirmwareComponents.FirmwareComponent existingComponent = componentListBeingAddedInto[existingIndex];
+					if (existingComponent.Name == requiredAfter)
 					{
 						// A required-after component already pulled in by a parent stays where it
 						// is; anything else is moved to the end so it runs after
 						// firmwareComponent.
-						if (firmwareComponent2.AddedByParent)
+						if (existingComponent.AddedByParent)
 						{
-							flag = true;
+							alreadyIncluded = true;
 							break;
 						}
-						componentListBeingAddedInto.RemoveAt(num);
+						componentListBeingAddedInto.RemoveAt(existingIndex);
 						// A non-matching component is dropped from the list rather than re-added,
 						// and the provided list is then searched for it.
-						if (!MatroxSv2FirmwareComponents.IsComponentTargetedMatch(firmwareComponent2, ProductInformation))
+						if (!MatroxSv2FirmwareComponents.IsComponentTargetedMatch(existingComponent, ProductInformation))
 						{
 							break;
 						}
-						componentListBeingAddedInto.Add(firmwareComponent2);
-						flag = true;
+						componentListBeingAddedInto.Add(existingComponent);
+						alreadyIncluded = true;
 						break;
 					}
 				}
-				if (flag)
+				if (alreadyIncluded)
 				{
 					continue;
 				}
@@ -84,25 +84,25 @@ namespace Matrox
 			}
 			foreach (string requiredBefore in firmwareComponent.RequiredBeforeList)
 			{
-				bool flag2 = false;
-				for (int num2 = 0; num2 < componentListBeingAddedInto.Count; num2++)
+				bool alreadyIncluded = false;
+				for (int existingIndex = 0; existingIndex < componentListBeingAddedInto.Count; existingIndex++)
 				{
-					MatroxSv2FirmwareComponents.FirmwareComponent firmwareComponent3 = componentListBeingAddedInto[num2];
-					if (firmwareComponent3.Name == requiredBefore)
+					MatroxSv2FirmwareComponents.FirmwareComponent existingComponent = componentListBeingAddedInto[existingIndex];
+					if (existingComponent.Name == requiredBefore)
 					{
 						// A matching required-before component already in the list is kept in
 						// place; a non-matching one is removed and then looked up in the provided
 						// list.
-						if (MatroxSv2FirmwareComponents.IsComponentTargetedMatch(firmwareComponent3, ProductInformation))
+						if (MatroxSv2FirmwareComponents.IsComponentTargetedMatch(existingComponent, ProductInformation))
 						{
-							flag2 = true;
+							alreadyIncluded = true;
 							break;
 						}
-						componentListBeingAddedInto.RemoveAt(num2);
+						componentListBeingAddedInto.RemoveAt(existingIndex);
 						break;
 					}
 				}
-				if (flag2)
+				if (alreadyIncluded)
 				{
 					continue;
 				}
@@ -124,9 +124,9 @@ namespace Matrox
 					}
 					else
 					{
-						GetComponentVersion(componentListProvided[j], devicePath, rootMountDevice, out var version2, checkSize: true);
-						ValidateVersionString(ref version2, componentListProvided[j]);
-						ProgressReport(-1, GetResource("AddingRequiredComponentBeforeVersion").Replace("%name%", componentListProvided[j].FriendlyName).Replace("%parent%", firmwareComponent.FriendlyName).Replace("%version%", version2), setRegisterPercent: true);
+						GetComponentVersion(componentListProvided[j], devicePath, rootMountDevice, out var version, checkSize: true);
+						ValidateVersionString(ref version, componentListProvided[j]);
+						ProgressReport(-1, GetResource("AddingRequiredComponentBeforeVersion").Replace("%name%", componentListProvided[j].FriendlyName).Replace("%parent%", firmwareComponent.FriendlyName).Replace("%version%", version), setRegisterPercent: true);
 					}
 					// RequiredBeforeIndex must be between zero and the current list count, or
 					// Insert throws.
@@ -153,19 +153,16 @@ namespace Matrox
 		private string GetMountPathPartition(string mountPath)
 		{
 			Log.Debug("Entering MatroxSv2Firmware.GetMountPathPartition with mountPath=" + mountPath);
-			string empty = string.Empty;
-			// The path is wrapped in single quotes, with each embedded quote written as '\'' , so
-			// the shell passes it to grep as one literal word; a null path becomes ''.
-			string quotedMountPath = "'" + (mountPath ?? string.Empty).Replace("'", "'\\''") + "'";
-			RunCommand("mount | grep " + quotedMountPath + " ; echo $?", out var output);
+			string partitionLabel = string.Empty;
+			RunCommand("mount | grep " + ShellQuote(mountPath) + " ; echo $?", out var output);
 			// The last output line is grep's exit status from "echo $?"; "0" means a line matched,
 			// and the first field of the first line is taken as the partition.
 			if (output[output.Count - 1] == "0")
 			{
-				empty = output[0].Split()[0];
+				partitionLabel = output[0].Split()[0];
 			}
-			Log.Debug("Exiting MatroxSv2Firmware.GetMountPathPartition with partitionLabel=" + empty);
-			return empty;
+			Log.Debug("Exiting MatroxSv2Firmware.GetMountPathPartition with partitionLabel=" + partitionLabel);
+			return partitionLabel;
 		}
 
 		/// <summary>
@@ -174,12 +171,12 @@ namespace Matrox
 		/// </summary>
 		private int GetBlockSize(int fileSize)
 		{
-			int num = 1024;
-			while (fileSize % num != 0)
+			int blockSize = 1024;
+			while (fileSize % blockSize != 0)
 			{
-				num /= 2;
+				blockSize /= 2;
 			}
-			return num;
+			return blockSize;
 		}
 
 		private bool VersionEqualOrNewer(string currentVersion, string referenceVersion)
@@ -207,19 +204,19 @@ namespace Matrox
 				{
 					currentVersion = currentVersion.Replace('-', '.');
 				}
-				string[] array = currentVersion.Split(new char[1] { '.' });
-				string[] array2 = referenceVersion.Split(new char[1] { '.' });
+				string[] currentParts = currentVersion.Split('.');
+				string[] referenceParts = referenceVersion.Split('.');
 				// Parts missing from the shorter version count as 0, so "1.2" equals "1.2.0".
-				int num = ((array2.Length > array.Length) ? array2.Length : array.Length);
-				for (int i = 0; i < num; i++)
+				int partCount = referenceParts.Length > currentParts.Length ? referenceParts.Length : currentParts.Length;
+				for (int i = 0; i < partCount; i++)
 				{
-					int num2 = ((array.Length > i) ? Convert.ToInt32(array[i], CultureInfo.InvariantCulture.NumberFormat) : 0);
-					int num3 = ((array2.Length > i) ? Convert.ToInt32(array2[i], CultureInfo.InvariantCulture.NumberFormat) : 0);
-					if (num2 > num3)
+					int currentPart = currentParts.Length > i ? Convert.ToInt32(currentParts[i], CultureInfo.InvariantCulture.NumberFormat) : 0;
+					int referencePart = referenceParts.Length > i ? Convert.ToInt32(referenceParts[i], CultureInfo.InvariantCulture.NumberFormat) : 0;
+					if (currentPart > referencePart)
 					{
 						break;
 					}
-					if (num2 < num3)
+					if (currentPart < referencePart)
 					{
 						result = false;
 						break;
@@ -228,9 +225,9 @@ namespace Matrox
 				Log.Debug("Exiting MatroxSv2Firmware.VersionEqualOrNewer");
 				return result;
 			}
-			catch (Exception arg)
+			catch (Exception ex)
 			{
-				Log.Debug($"Exception occurred in VersionEqualOrNewer: {arg}");
+				Log.Debug($"Exception occurred in VersionEqualOrNewer: {ex}");
 				return false;
 			}
 		}
@@ -238,30 +235,29 @@ namespace Matrox
 		private void ValidateVersion(ref string version)
 		{
 			Log.Debug("Entering MatroxSv2Firmware.ValidateVersion with version: " + version);
-			bool flag = false;
+			bool validVersion = false;
 			if (version.Length > 0)
 			{
-				string[] array = version.Split(new char[1] { '.' });
-				flag = array.GetLength(0) == 4;
-				if (flag)
+				string[] versionParts = version.Split('.');
+				validVersion = versionParts.Length == 4;
+				if (validVersion)
 				{
 					for (int i = 0; i < 4; i++)
 					{
 						try
 						{
-							Convert.ToInt32(array[i]);
-							continue;
+							Convert.ToInt32(versionParts[i]);
 						}
 						catch (Exception ex)
 						{
 							Log.Error("Exception occurred in MatroxSv2Firmware.ValidateVersion", ex);
-							flag = false;
+							validVersion = false;
 							break;
 						}
 					}
 				}
 			}
-			if (!flag)
+			if (!validVersion)
 			{
 				version = DefaultVersion;
 			}
