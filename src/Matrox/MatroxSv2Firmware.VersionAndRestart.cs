@@ -176,10 +176,10 @@ namespace Matrox
 
                             if (firmwareComponent is FileSystemImageComponent)
                             {
-                                FileSystemImageComponent FileSystemImageComponent = (FileSystemImageComponent)firmwareComponent;
+                                FileSystemImageComponent fileSystemImageComponent = (FileSystemImageComponent)firmwareComponent;
                                 if (checkSize)
                                 {
-                                    if (FileSystemImageComponent.ExtractedSize > 0 && !OnlyCheckFirmwareVersion)
+                                    if (fileSystemImageComponent.ExtractedSize > 0 && !OnlyCheckFirmwareVersion)
                                     {
                                         RunCommand("du -sm " + mount + "/ 2> /dev/null | cut -f1 -d'/'", out output);
 
@@ -193,7 +193,7 @@ namespace Matrox
                                         // treated as incomplete, so no version is read and the
                                         // part will be seen as needing an update; e.g. an expected
                                         // 1000 MB needs at least 900 MB present.
-                                        if (size < FileSystemImageComponent.ExtractedSize * 0.9)
+                                        if (size < fileSystemImageComponent.ExtractedSize * 0.9)
                                         {
                                             checkVersion = false;
                                         }
@@ -202,7 +202,7 @@ namespace Matrox
 
                                 // With rebranding enabled the standard file system version is not
                                 // read, so it is always treated as not current.
-                                if (ModifyParFileRebrand && FileSystemImageComponent.Name == "STANDARD_FILE_SYSTEM")
+                                if (ModifyParFileRebrand && fileSystemImageComponent.Name == "STANDARD_FILE_SYSTEM")
                                 {
                                     checkVersion = false;
                                 }
@@ -242,7 +242,7 @@ namespace Matrox
                                     // These are generally a file that is copied to a concrete system in which case mount point of the partition where it is should be passed
                                     if (!string.IsNullOrWhiteSpace(fileSystemComponent.LegacyVersionCommand))
                                     {
-                                        string legacyCommand = fileSystemComponent.LegacyVersionCommand.Replace("%tools%", MatroxSv2Firmware.ToolsFolder);
+                                        string legacyCommand = fileSystemComponent.LegacyVersionCommand.Replace("%tools%", ToolsFolder);
                                         if (!string.IsNullOrWhiteSpace(mount))
                                         {
                                             legacyCommand = legacyCommand.Replace("%mount%", mount);

@@ -390,7 +390,7 @@ namespace Matrox
                                 fileContents.DevicePath = fileContents.DevicePath.Replace("mmcblk0", "mmcblk1");
                             }
 
-                            System.Collections.Generic.List<string> remount;
+                            List<string> remount;
                             // The presence of /rw/firmware/cl marks an interrupted update; its
                             // lines list the components still to be installed, and they replace
                             // version detection entirely.
@@ -560,11 +560,10 @@ namespace Matrox
                                             }
                                         }
 
-                                        string[] currentVersions;
                                         // The version array is fixed at 100 slots and child
                                         // detection also writes into it, so more than 100
                                         // components and children in total overflows it.
-                                        currentVersions = new string[100];
+                                        string[] currentVersions = new string[100];
                                         for (int index = 0; index < fileContents.FirmwareComponentList.Count; index++)
                                         {
                                             if (string.IsNullOrWhiteSpace(fileContents.FirmwareComponentList[index].Name))
@@ -665,7 +664,7 @@ namespace Matrox
                                                         // not a partition.
                                                         if (firmwareComponent.RequiresUpdateCondition != MatroxSv2FirmwareComponents.UpdateToCondition.DoesNotEqual
                                                             && firmwareComponent.VersionList[0].Length > 2
-                                                            && !(firmwareComponent is global::Matrox.MatroxSv2FirmwareComponents.PartitionInformation))
+                                                            && !(firmwareComponent is MatroxSv2FirmwareComponents.PartitionInformation))
                                                         {
                                                             hasVersionNumber = true;
                                                         }
@@ -674,7 +673,7 @@ namespace Matrox
                                                         // selected only on a version mismatch; PINS and
                                                         // HOSTNAME components are also forced when a par
                                                         // file update is requested.
-                                                        if ((updateAllSelectedComponents && !(firmwareComponent is global::Matrox.MatroxSv2FirmwareComponents.PartitionInformation)) || !versionMatched || ((firmwareComponent.Name.ToUpper().Contains("PINS") || firmwareComponent.Name.ToUpper().Contains("HOSTNAME")) && ModifyParFileRebrand))
+                                                        if ((updateAllSelectedComponents && !(firmwareComponent is MatroxSv2FirmwareComponents.PartitionInformation)) || !versionMatched || ((firmwareComponent.Name.ToUpper().Contains("PINS") || firmwareComponent.Name.ToUpper().Contains("HOSTNAME")) && ModifyParFileRebrand))
                                                         {
                                                             if (hasVersionNumber)
                                                                 ProgressReport(percentage, GetResource("ComponentRequiresUpdateVersion").Replace("%name%", firmwareComponent.FriendlyName).Replace("%version%", currentVersion), false);
@@ -767,7 +766,7 @@ namespace Matrox
 
                                     if (fileComponent.RequiresUpdateCondition != MatroxSv2FirmwareComponents.UpdateToCondition.DoesNotEqual
                                         && fileComponent.VersionList[0].Length > 2
-                                        && !(fileComponent is global::Matrox.MatroxSv2FirmwareComponents.PartitionInformation))
+                                        && !(fileComponent is MatroxSv2FirmwareComponents.PartitionInformation))
                                     {
                                         hasVersionNumber = true;
                                     }
@@ -909,8 +908,7 @@ namespace Matrox
         /// </summary>
         public void CheckForComponentChildren(List<MatroxSv2FirmwareComponents.FirmwareComponent> firmwareComponentList, string devicePath, int componentIndex, string rootMountDevice, bool onlyAddIfUpdateRequired, string requiredComponent = null)
         {
-            string[] currentVersions;
-            currentVersions = new string[100];
+            string[] currentVersions = new string[100];
             this.CheckForComponentChildren(firmwareComponentList, devicePath, componentIndex, rootMountDevice, ref currentVersions, onlyAddIfUpdateRequired, requiredComponent);
         }
 
@@ -978,14 +976,14 @@ namespace Matrox
                         // Prototypes were designed to work with arp components only, so we need to check that we are dealing with Filesystem components.
                         if (newComponent is MatroxSv2FirmwareComponents.FileSystemComponent)
                         {
-                            var castedComponent = (MatroxSv2FirmwareComponents.FileSystemComponent)newComponent;
-                            castedComponent.VersionCommand = castedComponent.VersionCommand.Replace("%index%", indexString).Replace("%parentindex%", component.ChildIndex).Replace("%source%", this.SourceFolder);
+                            var fileSystemComponent = (MatroxSv2FirmwareComponents.FileSystemComponent)newComponent;
+                            fileSystemComponent.VersionCommand = fileSystemComponent.VersionCommand.Replace("%index%", indexString).Replace("%parentindex%", component.ChildIndex).Replace("%source%", this.SourceFolder);
 
                             // We check for script component to handle the Command as well.
                             if (newComponent is MatroxSv2FirmwareComponents.ScriptComponent)
                             {
-                                var castedComponent3 = (MatroxSv2FirmwareComponents.ScriptComponent)newComponent;
-                                castedComponent3.Command = castedComponent3.Command.Replace("%index%", indexString).Replace("%parentindex%", component.ChildIndex);
+                                var scriptComponent = (MatroxSv2FirmwareComponents.ScriptComponent)newComponent;
+                                scriptComponent.Command = scriptComponent.Command.Replace("%index%", indexString).Replace("%parentindex%", component.ChildIndex);
                             }
                         }
 
@@ -1019,9 +1017,9 @@ namespace Matrox
                             // Versions from the insertion point onward shift one slot up so they
                             // stay aligned with the list after Insert; children keep discovery
                             // order after the parent.
-                            for (int index2 = firmwareComponentList.Count; index2 > componentIndex + childComponents.Count; index2--)
+                            for (int versionIndex = firmwareComponentList.Count; versionIndex > componentIndex + childComponents.Count; versionIndex--)
                             {
-                                currentVersions[index2] = currentVersions[index2 - 1];
+                                currentVersions[versionIndex] = currentVersions[versionIndex - 1];
                             }
     
                             currentVersions[componentIndex + childComponents.Count] = currentVersion;
