@@ -29,7 +29,7 @@ namespace Matrox
                 if (line.StartsWith(devicePath + partitionIdentifier))
                 {
                     string[] tokens = line.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
-                    result = System.Convert.ToInt32(tokens[2]) - System.Convert.ToInt32(tokens[1]);
+                    result = Convert.ToInt32(tokens[2]) - Convert.ToInt32(tokens[1]);
                     break;
                 }
             }
@@ -47,7 +47,7 @@ namespace Matrox
             {
                 if (line.StartsWith(devicePath))
                 {
-                    int lastBlock = System.Convert.ToInt32(line.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries)[2]);
+                    int lastBlock = Convert.ToInt32(line.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries)[2]);
                     if (lastBlock > result)
                     {
                         result = lastBlock;
@@ -101,7 +101,7 @@ namespace Matrox
                 if (versionCache)
                 {
                     // We should get rid of the versioncache, so that the system reports properly after the update.
-                    RunCommand(@"rm " + mountPath + "/" + @"firmware" + @"/" + @"versioncache");
+                    RunCommand(@"rm " + mountPath + "/firmware/versioncache");
                 }
 
                 if (maintenance)
@@ -380,7 +380,6 @@ namespace Matrox
             string[] tokens = networkComponent.Name.Split(new char[] { ' ' });
             string adapterType = tokens[0];
 
-            string IP = string.Empty;
             List<string> response;
             RunCommand(@"ifconfig | grep -A1 'HWaddr'", out response);
             for (int i = 0; i < response.Count; i++)
@@ -400,8 +399,7 @@ namespace Matrox
                     {
                         if (response[i + 1].Contains("inet addr:"))
                         {
-                            IP = response[i + 1].Split(new char[] { ':' })[1].Split(new char[] { ' ' })[0];
-                            networkComponent.CurrentAddress = IP;
+                            networkComponent.CurrentAddress = response[i + 1].Split(new char[] { ':' })[1].Split(new char[] { ' ' })[0];
                             break;
                         }
                     }
@@ -445,10 +443,10 @@ namespace Matrox
                             string srcDisplayTool = mountPath + @"/firmware/new/SolvitraProgressBarDisplay-NoDrv";
                             if (!File.Exists(srcDisplayTool))
                             {
-                                string mountPath2 = MountPartition(@"/dev/mmcblk0p3", false);
-                                if (!string.IsNullOrWhiteSpace(mountPath2))
+                                string standardMountPath = MountPartition(@"/dev/mmcblk0p3", false);
+                                if (!string.IsNullOrWhiteSpace(standardMountPath))
                                 {
-                                    string oldTool = mountPath2 + "/usr/local/bin/SolvitraProgressBarDisplay-NoDrv";
+                                    string oldTool = standardMountPath + "/usr/local/bin/SolvitraProgressBarDisplay-NoDrv";
                                     if (File.Exists(oldTool))
                                     {
                                         File.Copy(oldTool, srcDisplayTool);

@@ -786,7 +786,7 @@ namespace Matrox
 
             if (((existingPartitionSize == 0) | singleExpandablePartition) || (existingPartitionSize.ToString() != partitionComponent.VersionList[0]))
             {
-                List<string> response = new List<string>();
+                List<string> commands = new List<string>();
                 List<string> fdiskCommandResponse;
                 bool changePartition = false;
                 int partitionNumber = partitionComponent.Path.Length == 1 ? Convert.ToInt32(partitionComponent.Path) : Convert.ToInt32(partitionComponent.Path.Substring(1));
@@ -847,46 +847,46 @@ namespace Matrox
                 if (changePartition)
                 {
                     // First, remove all partitions above this one.
-                    response.Clear();
-                    response.Add("echo '#!/bin/sh' > /tmp/part.sh");
-                    response.Add("echo 'cat <<EOF | /sbin/fdisk -u " + devicePath + "' >> /tmp/part.sh");
+                    commands.Clear();
+                    commands.Add("echo '#!/bin/sh' > /tmp/part.sh");
+                    commands.Add("echo 'cat <<EOF | /sbin/fdisk -u " + devicePath + "' >> /tmp/part.sh");
                     for (int partitionToRemove = 4; partitionToRemove >= partitionNumber; partitionToRemove--)
                     {
-                        response.Add("echo 'd' >> /tmp/part.sh");
-                        response.Add("echo '" + partitionToRemove + "' >> /tmp/part.sh");
+                        commands.Add("echo 'd' >> /tmp/part.sh");
+                        commands.Add("echo '" + partitionToRemove + "' >> /tmp/part.sh");
                     }
-                    response.Add("echo 'w' >> /tmp/part.sh");
-                    response.Add("echo 'EOF' >> /tmp/part.sh");
-                    response.Add("/bin/chmod +x /tmp/part.sh");
-                    response.Add("/tmp/part.sh ; echo $?");
-                    RunCommands(response, out fdiskCommandResponse);
+                    commands.Add("echo 'w' >> /tmp/part.sh");
+                    commands.Add("echo 'EOF' >> /tmp/part.sh");
+                    commands.Add("/bin/chmod +x /tmp/part.sh");
+                    commands.Add("/tmp/part.sh ; echo $?");
+                    RunCommands(commands, out fdiskCommandResponse);
                 }
 
                 int lastPartitionInfo = GetLastPartitionBlock(devicePath);
 
                 // Then, create the partition
-                response.Clear();
-                response.Add("echo '#!/bin/sh' > /tmp/part.sh");
-                response.Add("echo 'cat <<EOF | /sbin/fdisk -u " + devicePath + "' >> /tmp/part.sh");
-                response.Add("echo 'n' >> /tmp/part.sh");
-                response.Add("echo 'p' >> /tmp/part.sh");
-                response.Add("echo '" + partitionNumber + "' >> /tmp/part.sh");
+                commands.Clear();
+                commands.Add("echo '#!/bin/sh' > /tmp/part.sh");
+                commands.Add("echo 'cat <<EOF | /sbin/fdisk -u " + devicePath + "' >> /tmp/part.sh");
+                commands.Add("echo 'n' >> /tmp/part.sh");
+                commands.Add("echo 'p' >> /tmp/part.sh");
+                commands.Add("echo '" + partitionNumber + "' >> /tmp/part.sh");
 
                 if (lastPartitionInfo == 0)
                 {
-                    response.Add("echo ' ' >> /tmp/part.sh"); // Nothing to calculate from, start in 1st available sector.
+                    commands.Add("echo ' ' >> /tmp/part.sh"); // Nothing to calculate from, start in 1st available sector.
                 }
                 else
                 {
-                    response.Add("echo '" + (lastPartitionInfo + 1) + "' >> /tmp/part.sh");
+                    commands.Add("echo '" + (lastPartitionInfo + 1) + "' >> /tmp/part.sh");
                 }
 
-                response.Add("echo '" + (singleExpandablePartition ? " " : "+" + partitionComponent.VersionList[0]) + "' >> /tmp/part.sh");
-                response.Add("echo 'w' >> /tmp/part.sh");
-                response.Add("echo 'EOF' >> /tmp/part.sh");
-                response.Add("/bin/chmod +x /tmp/part.sh");
-                response.Add("/tmp/part.sh ; echo $?");
-                RunCommands(response, out fdiskCommandResponse);
+                commands.Add("echo '" + (singleExpandablePartition ? " " : "+" + partitionComponent.VersionList[0]) + "' >> /tmp/part.sh");
+                commands.Add("echo 'w' >> /tmp/part.sh");
+                commands.Add("echo 'EOF' >> /tmp/part.sh");
+                commands.Add("/bin/chmod +x /tmp/part.sh");
+                commands.Add("/tmp/part.sh ; echo $?");
+                RunCommands(commands, out fdiskCommandResponse);
 
                 bool addPartitionError = (fdiskCommandResponse[fdiskCommandResponse.Count - 1] != "0");
 
@@ -902,14 +902,14 @@ namespace Matrox
                         }
                     }
 
-                    response.Clear();
-                    response.Add("echo '#!/bin/sh' > /tmp/part.sh");
-                    response.Add("echo 'cat <<EOF | /sbin/fdisk -u " + devicePath + "' >> /tmp/part.sh");
-                    response.Add("echo 'w' >> /tmp/part.sh");
-                    response.Add("echo 'EOF' >> /tmp/part.sh");
-                    response.Add("/bin/chmod +x /tmp/part.sh");
-                    response.Add("/tmp/part.sh ; echo $?");
-                    RunCommands(response, out fdiskCommandResponse);
+                    commands.Clear();
+                    commands.Add("echo '#!/bin/sh' > /tmp/part.sh");
+                    commands.Add("echo 'cat <<EOF | /sbin/fdisk -u " + devicePath + "' >> /tmp/part.sh");
+                    commands.Add("echo 'w' >> /tmp/part.sh");
+                    commands.Add("echo 'EOF' >> /tmp/part.sh");
+                    commands.Add("/bin/chmod +x /tmp/part.sh");
+                    commands.Add("/tmp/part.sh ; echo $?");
+                    RunCommands(commands, out fdiskCommandResponse);
 
                     if (fdiskCommandResponse[fdiskCommandResponse.Count - 1] != "0")
                     {
