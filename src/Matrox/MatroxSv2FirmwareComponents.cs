@@ -1109,24 +1109,24 @@ namespace Matrox
 
                                 for (int i = 0; i < element.ChildNodes[h].ChildNodes.Count; ++i)
                                 {
-                                    string firstCap = element.ChildNodes[h].ChildNodes[i].Name.ToUpper();
+                                    string tagName = element.ChildNodes[h].ChildNodes[i].Name.ToUpper();
                                     string innerText = element.ChildNodes[h].ChildNodes[i].InnerText;
 
                                     try
                                     {
-                                        if (firstCap == "FILE")
+                                        if (tagName == "FILE")
                                         {
                                             supportFile.Name = innerText;
                                         }
-                                        else if (firstCap == "SIZE")
+                                        else if (tagName == "SIZE")
                                         {
                                             supportFile.Size = System.Convert.ToInt64(innerText);
                                         }
-                                        else if (firstCap == "MD5")
+                                        else if (tagName == "MD5")
                                         {
                                             supportFile.MD5 = innerText;
                                         }
-                                        else if (firstCap == "SHA256")
+                                        else if (tagName == "SHA256")
                                         {
                                             supportFile.SHA256 = innerText;
                                         }
@@ -1146,18 +1146,18 @@ namespace Matrox
                             {
                                 for (int i = 0; i < element.ChildNodes[h].ChildNodes.Count; ++i)
                                 {
-                                    string firstCap = element.ChildNodes[h].ChildNodes[i].Name.ToUpper();
+                                    string tagName = element.ChildNodes[h].ChildNodes[i].Name.ToUpper();
                                     string innerText = element.ChildNodes[h].ChildNodes[i].InnerText;
 
-                                    if (firstCap == "SERVICE" || firstCap == "STOPSERVICE")
+                                    if (tagName == "SERVICE" || tagName == "STOPSERVICE")
                                     {
                                         contents.ServicesToStopBeforeUpdate.Add(innerText);
                                     }
-                                    else if (firstCap == "STARTSERVICE")
+                                    else if (tagName == "STARTSERVICE")
                                     {
                                         contents.ServicesToStartBeforeUpdate.Add(innerText);
                                     }
-                                    else if (firstCap == "RUN")
+                                    else if (tagName == "RUN")
                                     {
                                         contents.CommandsToRunBeforeUpdate.Add(innerText);
                                     }
@@ -1200,12 +1200,12 @@ namespace Matrox
 
                                     for (int i = 0; i < element.ChildNodes[h].ChildNodes.Count; ++i)
                                     {
-                                        string firstCap = element.ChildNodes[h].ChildNodes[i].Name.ToUpper();
+                                        string tagName = element.ChildNodes[h].ChildNodes[i].Name.ToUpper();
                                         string innerText = element.ChildNodes[h].ChildNodes[i].InnerText;
 
                                         try
                                         {
-                                            switch (firstCap)
+                                            switch (tagName)
                                             {
                                                 case "PRIMARYCOMPONENT":
                                                     fwComponent.ComponentImportance = Importance.Primary;
@@ -1904,15 +1904,15 @@ namespace Matrox
 
         public static System.Collections.Generic.List<string> CheckOEMFile()
         {
-            string[] contentsFilejList = System.IO.Directory.GetFiles(System.IO.Directory.GetCurrentDirectory(), "*.xml");
-            string[] oemFilejList = System.IO.Directory.GetFiles(System.IO.Directory.GetCurrentDirectory(), "*.xml.oem");
+            string[] contentsFileList = System.IO.Directory.GetFiles(System.IO.Directory.GetCurrentDirectory(), "*.xml");
+            string[] oemFileList = System.IO.Directory.GetFiles(System.IO.Directory.GetCurrentDirectory(), "*.xml.oem");
             System.Collections.Generic.List<string> files = new System.Collections.Generic.List<string>();
-            if (oemFilejList.Length > 0)
+            if (oemFileList.Length > 0)
             {
-                foreach (string reportedFile in contentsFilejList)
+                foreach (string reportedFile in contentsFileList)
                 {
                     bool match = false;
-                    foreach (string oemFile in oemFilejList)
+                    foreach (string oemFile in oemFileList)
                     {
                         if (string.Equals(System.IO.Path.GetFileName(reportedFile), System.IO.Path.GetFileNameWithoutExtension(oemFile)) || System.IO.Path.GetFileName(reportedFile) == "n3208B-TX-Rev2.xml" 
 																																			|| System.IO.Path.GetFileName(reportedFile) == "n3408A-RX-Rev0.xml"
@@ -1996,7 +1996,6 @@ namespace Matrox
         public static UpdatePackageContents Copy(UpdatePackageContents fileContents)
         {
             UpdatePackageContents returningContents = new UpdatePackageContents();
-            returningContents = new UpdatePackageContents();
             returningContents.FileName = fileContents.FileName;
             returningContents.UnbrandedProductIdentifier = fileContents.UnbrandedProductIdentifier;
             returningContents.DevicePath = fileContents.DevicePath;

@@ -81,10 +81,10 @@ namespace Matrox
                 response = GetInfoCommand("mount | grep /dev/mmcblk0p3 | cut -d ' ' -f3");
                 if(response.Count() != 0)
                 {
-                    List<string> mf = GetInfoCommand("ls -lrt " + QuoteForShell(response[0] + "/etc/fstab"));
+                    List<string> fstabListing = GetInfoCommand("ls -lrt " + QuoteForShell(response[0] + "/etc/fstab"));
                     // ls -l shows a symlink target, so an fstab pointing at fstab.rw marks the
                     // partition writable.
-                    if (mf[0].Contains("/etc/fstab.rw"))
+                    if (fstabListing[0].Contains("/etc/fstab.rw"))
                     {
                         PartitionOpenWrite = true;
                     }

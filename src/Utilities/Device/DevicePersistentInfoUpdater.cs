@@ -300,7 +300,7 @@ namespace Utilities.Device
                                         commands.Add("echo " + ShellQuote("HDCPKEY=" + hdcpKey) + " >> " + newPath);
                                     }
                                     // The regenerated info1 is made read-only.
-                                    commands.Add("chmod 0444 " + newPath); // F06 - Change the new info1.gg file to be read-only.
+                                    commands.Add("chmod 0444 " + newPath);
                                     commands.Add("echo $?");
                                     firmware.RunCommands(commands, out response);
                                     commands.Clear();
