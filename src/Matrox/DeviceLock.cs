@@ -33,7 +33,7 @@ namespace Matrox
             get
             {
                 Log.Debug("Entering DeviceLock.LockAddress");
-                string relVal = String.Empty;
+                string address = String.Empty;
                 List<string> commands = new List<string>();
                 int linesRead = 0;
 
@@ -53,19 +53,19 @@ namespace Matrox
 					{
                         if (lockFileContent[0].StartsWith("local"))
 						{
-							relVal = lockFileContent[0];
+							address = lockFileContent[0];
 						}
 						else
 						{
 							string[] ipChunks = lockFileContent[0].Split('.');
 							if (ipChunks.Length == 4)
 							{
-								relVal = lockFileContent[0];
+								address = lockFileContent[0];
 							}
 						}
                     }
                 }
-                if (relVal != String.Empty)
+                if (address != String.Empty)
                 {
                     linesRead = 0;
                     commands.Clear();
@@ -106,13 +106,13 @@ namespace Matrox
 							{
 								// Reading the address can delete an expired lock as a side effect.
 								Unlock();
-								relVal = String.Empty;
+								address = String.Empty;
 							}
 						}
 					}
                 }    
-                Log.Debug("Exiting DeviceLock.LockAddress with address=" + relVal);           
-                return relVal;
+                Log.Debug("Exiting DeviceLock.LockAddress with address=" + address);           
+                return address;
             }
         }
 
