@@ -22,7 +22,7 @@ public class LockTests
         Assert.True(firmware.IsLocked("10.0.0.6"));
 
         Assert.True(firmware.Lock("10.0.0.6"));
-        Assert.Equal(MatroxCommon.GetResourceString("ErrorLocalUpdaterOverwritingLockFile"), unit.Messages.Single().Substring(22));
+        Assert.EndsWith(MatroxCommon.GetResourceString("ErrorLocalUpdaterOverwritingLockFile"), unit.Messages.Single());
         Assert.Equal("10.0.0.6\n", File.ReadAllText(unit["/rw/lock"]));
         Assert.Equal(2, File.ReadAllLines(unit["/rw/firmware/locks.log"]).Length);
 
